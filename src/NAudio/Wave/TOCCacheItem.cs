@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+namespace NAudio.Wave
+{
+    /// <summary>
+    /// Pairs a sample count with its frame table so both are cached together.
+    /// </summary>
+    internal class TOCCacheItem
+    {
+        public long TotalSamples;
+        public List<Mp3Index> TableOfContents;
+    }
+}
