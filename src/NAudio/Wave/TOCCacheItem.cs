@@ -7,6 +7,6 @@ namespace NAudio.Wave
     internal class TOCCacheItem
     {
         public long TotalSamples;
-        public List<Mp3Index> TableOfContents;
+        public List<NAudio.Telvotec.mp3info.Mp3Index> TableOfContents;
     }
 }

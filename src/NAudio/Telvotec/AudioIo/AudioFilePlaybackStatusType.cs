@@ -7,7 +7,6 @@ using System.Diagnostics;
 using CommonLibrary;
 using CommonLibrary.Protocol.XML;
 using CommonLibrary.Protocol.JSON;
-using CommonLibrary.Extensions;
 using NAudio.Telvotec.Devices;
 
 namespace NAudio.Telvotec.AudioIo

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using NAudio.Wave;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NAudio.Telvotec.Tests
+{
+    /// <summary>
+    /// Audio files that the tests write for themselves.
+    /// </summary>
+    internal static class TestAudio
+    {
+        public static string TempPath(string name)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "naudio-telvotec-tests");
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, Guid.NewGuid().ToString("N") + "_" + name);
+        }
+
+        /// <summary>16-bit PCM samples, frequency Hz at amplitude (0..1), all channels alike.</summary>
+        public static short[] Sine(int sampleRate, int channels, double seconds, double frequency, double amplitude)
+        {
+            int frames = (int)(sampleRate * seconds);
+            short[] samples = new short[frames * channels];
+            for (int i = 0; i < frames; i++)
+            {
+                short value = (short)(amplitude * short.MaxValue * Math.Sin(2 * Math.PI * frequency * i / sampleRate));
+                for (int c = 0; c < channels; c++)
+                {
+                    samples[i * channels + c] = value;
+                }
+            }
+            return samples;
+        }
+
+        public static string WritePcm(string name, int sampleRate, int channels, short[] samples)
+        {
+            string path = TempPath(name);
+            using (WaveFileWriter writer = new WaveFileWriter(path, new WaveFormat(sampleRate, 16, channels)))
+            {
+                writer.WriteSamples(samples, 0, samples.Length);
+            }
+            return path;
+        }
+
+        public static string WriteMuLaw(string name, short[] samples)
+        {
+            string path = TempPath(name);
+            using (WaveFileWriter writer = new WaveFileWriter(path, WaveFormat.CreateMuLawFormat(8000, 1)))
+            {
+                foreach (short sample in samples)
+                {
+                    writer.WriteByte(NAudio.Codecs.MuLawEncoder.LinearToMuLawSample(sample));
+                }
+            }
+            return path;
+        }
+    }
+}
