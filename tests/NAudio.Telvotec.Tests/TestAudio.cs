@@ -45,6 +45,22 @@ namespace NAudio.Telvotec.Tests
             return path;
         }
 
+        /// <summary>
+        /// MPEG-1 layer III frames, 128 kbit/s, 44.1 kHz (417 bytes each): valid headers, zero bodies.
+        /// </summary>
+        public static byte[] Mp3Frames(int count, bool mono)
+        {
+            byte[] data = new byte[count * 417];
+            for (int i = 0; i < count; i++)
+            {
+                data[i * 417] = 0xFF;
+                data[i * 417 + 1] = 0xFB;
+                data[i * 417 + 2] = 0x90;
+                data[i * 417 + 3] = (byte)(mono ? 0xC0 : 0x00);
+            }
+            return data;
+        }
+
         public static string WriteMuLaw(string name, short[] samples)
         {
             string path = TempPath(name);

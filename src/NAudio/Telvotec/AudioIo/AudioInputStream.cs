@@ -6,6 +6,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
 using v4 = CommonLibrary;
+using Debugging = CommonLibrary.Debugging;
 using v5 = CommonLibrary.Protocol.JSON;
 
 using System.Runtime.InteropServices;
@@ -1306,7 +1307,7 @@ using Timers = System.Timers;
                     v4.Debugging.TRACE_EVENT(TraceEventType.Information, 8,
                         className + TRACE_METHODNAME + ": padding " + (this.FrameSize - this.ReadLength) + " frame bytes");
                     while (this.ReadLength < this.FrameSize){
-                        buffer[this.ReadLength++] = 0x00;
+                        this.compandBuffer[this.ReadLength++] = 0x00;
                     }
                 } else{
                     //doesn't say how many bytes were actually read so pure sized frames aren't necessary
@@ -1383,7 +1384,7 @@ using Timers = System.Timers;
                         className + TRACE_METHODNAME + ": padding " + (this.FrameSize - this.ReadLength) +
                         " frame bytes");
                     while (this.ReadLength < this.FrameSize){
-                        buffer[this.ReadLength++] = 0x00;
+                        this.compandBuffer[this.ReadLength++] = 0x00;
                     }
                 } else{
                     //doesn't say how many bytes were actually read so pure sized frames aren't necessary
