@@ -49,10 +49,9 @@ namespace CommonLibrary
 
         protected override void ParseXml(XmlReader reader)
         {
-            string text = GetXmlText(reader);
             if (reader.Name == XML_SettingUpgrade)
             {
-                SettingUpgrade = bool.Parse(text);
+                SettingUpgrade = bool.Parse(GetXmlText(reader));
             }
         }
 

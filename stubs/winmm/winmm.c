@@ -103,6 +103,32 @@ static void fill_input(DEVICE *d, WAVEHDR *h)
     }
 }
 
+/*
+ * Each callback runs on a thread of its own that ends right after it: a thread that has called
+ * into the Mono runtime stays attached to it until it ends, and Mono waits for attached threads
+ * at exit, while Windows does not wait for the sound driver's threads.
+ */
+typedef struct {
+    DEVICE *device;
+    uint32_t message;
+    WAVEHDR *header;
+} CALL;
+
+static void *call_back(void *arg)
+{
+    CALL *call = (CALL *)arg;
+    call->device->callback(call->device, call->message, call->device->instance, call->header, 0);
+    return NULL;
+}
+
+static void callback_on_own_thread(DEVICE *d, uint32_t message, WAVEHDR *h)
+{
+    CALL call = { d, message, h };
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, call_back, &call) == 0)
+        pthread_join(thread, NULL);
+}
+
 static void *worker(void *arg)
 {
     DEVICE *d = (DEVICE *)arg;
@@ -149,7 +175,7 @@ static void *worker(void *arg)
         h->dwBytesRecorded = d->input ? h->dwBufferLength : h->dwBytesRecorded;
         h->dwFlags = (h->dwFlags | WHDR_DONE) & ~WHDR_INQUEUE;
         pthread_mutex_unlock(&d->lock);
-        d->callback(d, d->input ? WIM_DATA : WOM_DONE, d->instance, h, 0);
+        callback_on_own_thread(d, d->input ? WIM_DATA : WOM_DONE, h);
         pthread_mutex_lock(&d->lock);
     }
     pthread_mutex_unlock(&d->lock);

@@ -464,6 +464,7 @@ namespace NAudio.Telvotec.IO
 
 			// don't resend commands after a previous connection failure.
 			this.ClearTransmitQueue();
+			base.OpenConnection();
 		}
 
 		/// <summary>
@@ -491,6 +492,7 @@ namespace NAudio.Telvotec.IO
 				// receive instead of parsing data.
 				this.receiveBuffer.WorkSocket = null;
 			}
+			base.CloseConnection(reason);
 		}
 
 		/// <summary>
@@ -896,13 +898,14 @@ namespace NAudio.Telvotec.IO
 
 			Debugging.TRACE_EVENT(System.Diagnostics.TraceEventType.Verbose, Debugging.MAIN_APP_TRACE, className + SUB_NAME);
 
-			// The Timer constructor rejects an interval of zero, so the default of 1000 ms is used
+			// The Timer rejects an interval of zero, so the default of 1000 ms becomes the interval
 			// while no interval is set.
 			double intervalValue = this.ResponseTimeoutTimerInterval;
 			if (intervalValue == 0)
 			{
 				intervalValue = DEFAULT_RESPONSE_TIMEOUT_TIMER_INTERVAL;
 			}
+			this.responseTimeoutTimerInterval = intervalValue;
 			this.responseTimeoutTimer = new System.Timers.Timer(intervalValue);
 			this.responseTimeoutTimer.AutoReset = false;
 			this.responseTimeoutTimer.Enabled = true;
