@@ -152,7 +152,7 @@ namespace NAudio.Telvotec.Dsp
             float curr = Math.Abs(spl0);
             //decoupling laterals for Stereo detector b4 signal Processing
             curr *= curr;
-            runave = curr * (runave - curr);
+            runave = curr + ratatcoef * (runave - curr);
             float detect1 = (float)Math.Sqrt(Math.Max(0, runave));
 
             // Level above the threshold in dB. It is forced to zero below the threshold, so quiet
@@ -224,7 +224,7 @@ namespace NAudio.Telvotec.Dsp
             float curr = Math.Max(curr0, curr1);
             //decoupling laterals for Stereo detector b4 signal Processing
             curr *= curr;
-            runave = curr * (runave - curr);
+            runave = curr + ratatcoef * (runave - curr);
             float detect1 = (float)Math.Sqrt(Math.Max(0, runave));
 
             overdb = (float)(2.08136898f * Math.Log(detect1 / cthreshv) * log2db);
