@@ -11,6 +11,7 @@ namespace NAudio.Telvotec.AudioIo
 
     using CommonLibrary;
     using NAudio;
+    using DataManager = NAudio.DataManager;
 
     /// <summary>
     /// Text-to-speech audio source. It synthesizes TextToSpeech into an in-memory buffer in the
@@ -140,9 +141,9 @@ namespace NAudio.Telvotec.AudioIo
                 DataManager.Instance.SettingVoiceEmphasis = VoiceEmphasis.ToString();
                 DataManager.Instance.SettingVoiceRate = VoiceRate.ToString();
                 DataManager.Instance.SettingVoiceVolume = VoiceVolume.ToString();
-                // Persists the numeric EncodingFormat value. LoadOptionSettings reads this setting
-                // back as an RtpPayloadType.
-                DataManager.Instance.SettingVoiceEncodingFormat = (int)EncodingFormat;
+                // Persists the numeric RtpPayload value, which LoadOptionSettings reads back as an
+                // RtpPayloadType.
+                DataManager.Instance.SettingVoiceEncodingFormat = (int)RtpPayload;
 
                 // Nothing is persisted until Save runs. Any failure here is only traced.
                 DataManager.Instance.Save();
