@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Xml;
 using CommonLibrary.IO;
 using CommonLibrary.Protocol;
 using NAudio.Telvotec.IO;
@@ -152,18 +151,9 @@ namespace NAudio.Telvotec.Tests
             InterfaceDtmf written = new InterfaceDtmf { NetworkProtocol = NetworkProtocolType.sip, SocketTimeOut = 1234 };
             written.RemoteIpAddress = "127.0.0.2";
             written.RemotePort = 6000;
-            StringWriter text = new StringWriter();
-            using (XmlWriter writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("InterfaceDtmf");
-                written.WriteXml(writer);
-                writer.WriteEndElement();
-            }
+            string xml = TestAudio.WriteXml(written, "InterfaceDtmf");
             InterfaceDtmf read = new InterfaceDtmf();
-            using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
-            {
-                read.ReadXml(reader);
-            }
+            TestAudio.ReadXml(read, xml);
             Assert.Equal("127.0.0.2", read.RemoteIpAddress);
             Assert.Equal(6000, read.RemotePort);
             Assert.Equal(NetworkProtocolType.sip, read.NetworkProtocol);

@@ -1,6 +1,4 @@
 using System.Collections;
-using System.IO;
-using System.Xml;
 using NAudio.Telvotec.AudioIo;
 using NAudio.Telvotec.Devices;
 using Xunit;
@@ -18,18 +16,9 @@ namespace NAudio.Telvotec.Tests
         public void XmlAndHashtableRoundTrips()
         {
             AudioFilePlaybackStatusType status = Status("music.wav", 40, 180);
-            StringWriter text = new StringWriter();
-            using (XmlWriter writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement(AudioFilePlaybackStatusType.XML_AudioFilePlaybackStatus);
-                status.WriteXml(writer);
-                writer.WriteEndElement();
-            }
+            string xml = TestAudio.WriteXml(status, AudioFilePlaybackStatusType.XML_AudioFilePlaybackStatus);
             AudioFilePlaybackStatusType read = new AudioFilePlaybackStatusType();
-            using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
-            {
-                read.ReadXml(reader);
-            }
+            TestAudio.ReadXml(read, xml);
             Assert.Equal(status, read);
             Assert.Equal("music.wav", read.AudioFileInfo.FileName);
 

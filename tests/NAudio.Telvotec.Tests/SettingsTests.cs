@@ -1,6 +1,4 @@
 using System.Collections;
-using System.IO;
-using System.Xml;
 using Xunit;
 
 namespace NAudio.Telvotec.Tests
@@ -37,20 +35,11 @@ namespace NAudio.Telvotec.Tests
             settings.SettingFadeIn = 45;
             settings.SettingTrimEnabled = false;
             settings.SettingMicrophoneSelected = "Mic 2";
-            StringWriter text = new StringWriter();
-            using (XmlWriter writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("NAudio");
-                settings.WriteXml(writer);
-                writer.WriteEndElement();
-            }
+            string xml = TestAudio.WriteXml(settings, "NAudio");
             settings.Reset();
             Assert.Equal(30, settings.SettingFadeIn);
 
-            using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
-            {
-                settings.ReadXml(reader);
-            }
+            TestAudio.ReadXml(settings, xml);
             Assert.Equal(45, settings.SettingFadeIn);
             Assert.False(settings.SettingTrimEnabled);
             Assert.Equal("Mic 2", settings.SettingMicrophoneSelected);

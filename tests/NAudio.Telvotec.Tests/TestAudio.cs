@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Xml;
+using CommonLibrary.Protocol.XML;
 using NAudio.Wave;
 using Xunit;
 
@@ -12,6 +14,27 @@ namespace NAudio.Telvotec.Tests
     /// </summary>
     internal static class TestAudio
     {
+        /// <summary>The XML that source writes inside an element of the given name.</summary>
+        public static string WriteXml(XmlSerializableBase source, string element)
+        {
+            StringWriter text = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(text))
+            {
+                writer.WriteStartElement(element);
+                source.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            return text.ToString();
+        }
+
+        public static void ReadXml(XmlSerializableBase target, string xml)
+        {
+            using (XmlReader reader = XmlReader.Create(new StringReader(xml)))
+            {
+                target.ReadXml(reader);
+            }
+        }
+
         public static string TempPath(string name)
         {
             string folder = Path.Combine(Path.GetTempPath(), "naudio-telvotec-tests");

@@ -1,8 +1,6 @@
 using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Speech.Synthesis;
-using System.Xml;
 using NAudio.Codecs;
 using NAudio.Telvotec.AudioIo;
 using Xunit;
@@ -61,18 +59,9 @@ namespace NAudio.Telvotec.Tests
             Assert.Equal(RtpPayloadType.a_law, loaded.RtpPayload);
             DataManager.Instance.Reset();
 
-            StringWriter text = new StringWriter();
-            using (XmlWriter writer = XmlWriter.Create(text))
-            {
-                writer.WriteStartElement("AudioInputTextToSpeechStream");
-                stream.WriteXml(writer);
-                writer.WriteEndElement();
-            }
+            string xml = TestAudio.WriteXml(stream, "AudioInputTextToSpeechStream");
             AudioInputTextToSpeechStream read = new AudioInputTextToSpeechStream();
-            using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
-            {
-                read.ReadXml(reader);
-            }
+            TestAudio.ReadXml(read, xml);
             Assert.Equal(VoiceGender.Female, read.VoiceGender);
             Assert.Equal(PromptRate.Slow, read.VoiceRate);
             Assert.Equal(RtpPayloadType.a_law, read.RtpPayload);
