@@ -2,10 +2,8 @@
 // only the members AudioInputTextToSpeechStream calls. SpeechSynthesizer.Speak hands the text to
 // Debian's espeak-ng (voice, speed and amplitude from the prompt) and writes its audio to the
 // output stream in the format asked for, converted with NAudio.
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
 using NAudio.Codecs;
 using NAudio.Wave;

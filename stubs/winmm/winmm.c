@@ -172,7 +172,8 @@ static void *worker(void *arg)
             continue;
         d->current = NULL;
         d->bytesDone += h->dwBufferLength;
-        h->dwBytesRecorded = d->input ? h->dwBufferLength : h->dwBytesRecorded;
+        if (d->input)
+            h->dwBytesRecorded = h->dwBufferLength;
         h->dwFlags = (h->dwFlags | WHDR_DONE) & ~WHDR_INQUEUE;
         pthread_mutex_unlock(&d->lock);
         callback_on_own_thread(d, d->input ? WIM_DATA : WOM_DONE, h);
