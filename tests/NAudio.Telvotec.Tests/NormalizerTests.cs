@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Speech.AudioFormat;
+using System.Speech.Synthesis;
 using System.Threading;
 using NAudio.Telvotec.AudioIo;
 using NAudio.Telvotec.Dsp;
@@ -88,7 +90,7 @@ namespace NAudio.Telvotec.Tests
 
             short[] loud = TestAudio.Sine(Rate, 1, 0.5, 400, 0.9);
             // peaks above the threshold (-15 dB) are reduced, quieter audio passes as it is
-            Action<Normalizer> compress = n => { n.CompressorEnabled = true; n.MakeUpGain = 0; n.AttackTime = 0.001; n.ReleaseTime = 0.1; };
+            Action<Normalizer> compress = n => { n.CompressorEnabled = true; n.Mix = 1; n.MakeUpGain = 0; n.AttackTime = 0.001; n.ReleaseTime = 0.1; };
             Assert.InRange(Peak(Run(Stages(compress), loud), Rate / 4, Rate / 8), 0.05, 0.5);
             Assert.InRange(Peak(Run(Stages(compress), TestAudio.Sine(Rate, 1, 0.5, 400, 0.1)), Rate / 4, Rate / 8), 0.095, 0.105);
 
@@ -111,6 +113,20 @@ namespace NAudio.Telvotec.Tests
             short[] output = Run(chain, Join(new short[Rate / 2], tone, new short[Rate]));
             Assert.InRange(output.Length, Rate * 0.9, Rate * 1.2);
             Assert.InRange(Peak(output, 0, output.Length), 0.9, 1.0);
+
+            // the default chain's output on speech holds no sample-to-sample jump of the size a 16-bit wrap makes
+            MemoryStream speech = new MemoryStream();
+            using (SpeechSynthesizer synthesizer = new SpeechSynthesizer())
+            {
+                synthesizer.SetOutputToAudioStream(speech, new SpeechAudioFormatInfo(EncodingFormat.Pcm, Rate, 16, 1, Rate * 2, 2, null));
+                PromptBuilder prompt = new PromptBuilder();
+                prompt.AppendText("the quick brown fox jumps over the lazy dog");
+                synthesizer.Speak(prompt);
+            }
+            short[] words = new short[speech.Length / 2];
+            Buffer.BlockCopy(speech.ToArray(), 0, words, 0, words.Length * 2);
+            short[] cleaned = Run(new Normalizer { ResamplerEnabled = false }, Join(new short[Rate], words, new short[Rate * 3 / 2]));
+            Assert.DoesNotContain(Enumerable.Range(1, cleaned.Length - 1), i => Math.Abs(cleaned[i] - cleaned[i - 1]) > 30000);
 
             DataManager.Instance.Reset();
             Normalizer saved = new Normalizer { FadeIn = 75, Threshold = -20, OutputFormat = OutputFormatTypes.Pcm8000Hz16bitMono };

@@ -1728,7 +1728,6 @@ namespace NAudio.Telvotec.Dsp
             Threshold = DEFAULT_COMPRESSOR_THRESHOLD;
             Ratio = DEFAULT_COMPRESSOR_RATIO;
             MakeUpGain = DEFAULT_COMPRESSOR_MAKE_UP_GAIN;
-            Mix = 1.0;
 
             FadeInOutEnabled = true;
             FadeIn = DEFAULT_FADE;
