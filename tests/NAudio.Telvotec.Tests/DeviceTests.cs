@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using NAudio.Codecs;
 using NAudio.Telvotec.AudioIo;
 using NAudio.Telvotec.Dsp;
 using Xunit;
@@ -85,9 +86,11 @@ namespace NAudio.Telvotec.Tests
                     Assert.Equal(pairs[k], strongest);
                 }
 
-                // a held key sounds until it is let go
+                // a held key sounds until it is let go, also when it cuts a key short
                 played = PlayTo();
                 AudioOutputDeviceManager.Instance.LoadOptionSettings();
+                generator.AddDtmfKey(DtmfKeys.one);
+                Thread.Sleep(50);
                 generator.KeyDown(DtmfKeys.zero);
                 Thread.Sleep(800);
                 generator.KeyUp();
@@ -97,27 +100,64 @@ namespace NAudio.Telvotec.Tests
                 Assert.Single(held);
                 Assert.InRange(held[0].Item2, 4000, 12000);
             }
+
+            // at 44.1 kHz the tone is stereo and lasts its on time
+            DataManager.Instance.SettingAudioOutputSampleRate = 44100;
+            played = PlayTo();
+            try
+            {
+                using (DtmfGenerator generator = new DtmfGenerator { SampleRate = SampleRatesSupportedType.fortyfourK, OnTime = 50 })
+                {
+                    generator.AddDtmfKey(DtmfKeys.two);
+                    for (int i = 0; i < 100 && generator.IsActive; i++) Thread.Sleep(50);
+                    Thread.Sleep(300);
+                }
+                short[] stereo = Samples(played);
+                int loudFrom = Array.FindIndex(stereo, v => Math.Abs((int)v) > 1000);
+                int loudTo = Array.FindLastIndex(stereo, v => Math.Abs((int)v) > 1000);
+                Assert.InRange(loudTo - loudFrom, 4300, 4420);                           // 50 ms, two channels
+            }
+            finally
+            {
+                DataManager.Instance.Reset();
+            }
         }
 
-        [Fact]
-        public void ListeningPlaysTheFramesRead()
+        private static short[] Listen(string path, CompandingType companding)
         {
             SynchronizationContext.SetSynchronizationContext(null);
             string played = PlayTo();
-            short[] source = TestAudio.Sine(8000, 1, 0.3, 500, 0.5);
-            AudioInputFileStream stream = new AudioInputFileStream();
-            stream.AudioFilePath = TestAudio.WritePcm("listen.wav", 8000, 1, source);
+            AudioInputFileStream stream = new AudioInputFileStream { AudioCompanding = companding };
+            stream.AudioFilePath = path;
             stream.Listen = true;
             stream.Open();
             byte[] frame = new byte[stream.FrameSize];
             while (stream.Position < stream.Length) stream.ReadAudioFrame(frame, 0);
             Thread.Sleep(1500);
             stream.Close();
+            return Samples(played);
+        }
 
-            short[] samples = Samples(played);
-            int start = Array.IndexOf(samples, source[1]);
-            Assert.True(start > 0);
-            Assert.Equal(source.Skip(1), samples.Skip(start).Take(source.Length - 1));
+        [Fact]
+        public void ListeningPlaysTheFramesRead()
+        {
+            short[] source = TestAudio.Sine(8000, 1, 0.3, 500, 0.5);
+            string path = TestAudio.WritePcm("listen.wav", 8000, 1, source);
+            // companded or not, what is heard is the source as it is
+            foreach (CompandingType companding in new[] { CompandingType.none, CompandingType.μ_law })
+            {
+                short[] samples = Listen(path, companding);
+                int start = Array.IndexOf(samples, source[1]);
+                Assert.True(start > 0);
+                Assert.Equal(source.Skip(1), samples.Skip(start).Take(source.Length - 1));
+            }
+
+            // 24 kHz a-law is heard decoded as a-law
+            byte[] law = File.ReadAllBytes(TestAudio.WriteALaw("listen.wav", TestAudio.Sine(24000, 1, 0.25, 500, 0.5))).Skip(58).ToArray();
+            short[] heard = Listen(TestAudio.WriteALaw("listen2.wav", TestAudio.Sine(24000, 1, 0.25, 500, 0.5)), CompandingType.a_law);
+            int first = Array.FindIndex(heard, s => s != 0);
+            Assert.True(first >= 0);
+            Assert.Equal(law.Select(b => Math.Abs((int)ALawDecoder.ALawToLinearSample(b)) / 8), heard.Skip(first).Take(law.Length).Select(s => Math.Abs((int)s)));
         }
 
         [Fact]

@@ -159,6 +159,12 @@ namespace NAudio.Telvotec.Tests
             Assert.Equal(NetworkProtocolType.sip, read.NetworkProtocol);
             Assert.Equal(1234, read.SocketTimeOut);
             Assert.Equal(written.Description, read.Description);
+
+            InterfaceDtmfControl control = new InterfaceDtmfControl { ResponseTimeoutRetries = 5, ResponseTimeoutTimerInterval = 250 };
+            InterfaceDtmfControl restored = new InterfaceDtmfControl();
+            restored.FromHashtable(control.ToHashtable());
+            Assert.Equal(5, restored.ResponseTimeoutRetries);
+            Assert.Equal(250, restored.ResponseTimeoutTimerInterval);
         }
 
         [Fact]
@@ -186,12 +192,17 @@ namespace NAudio.Telvotec.Tests
             control.AddCommandToTransmitQueue(new LineCommand("PLAY 2", true));
             control.AddCommandToTransmitQueue(new LineCommand("PLAY 2", true));   // duplicate: dropped
             Assert.Equal(2, control.TransmitQueueCount);
+            control.DiscardDuplicateCommands = false;
+            control.AddCommandToTransmitQueue(new LineCommand("PLAY 2", true));   // kept now
+            Assert.Equal(3, control.TransmitQueueCount);
             Assert.Equal("VOL 5", ReadLine(fromLink));
             device.Send(Encoding.ASCII.GetBytes("OK 5\n"));
             Assert.Equal("PLAY 2", ReadLine(fromLink));                           // sent only after the answer
             device.Send(Encoding.ASCII.GetBytes("OK 2\n"));
+            Assert.Equal("PLAY 2", ReadLine(fromLink));
+            device.Send(Encoding.ASCII.GetBytes("OK 2\n"));
             for (int i = 0; i < 100 && control.TransmitQueueCount > 0; i++) Thread.Sleep(20);
-            Assert.Equal(new[] { "OK 5", "OK 2" }, received);
+            Assert.Equal(new[] { "OK 5", "OK 2", "OK 2" }, received);
             Assert.True(empty >= 1);
 
             control.AddCommandToTransmitQueue(new LineCommand("STOP", false));     // no answer awaited
@@ -209,6 +220,19 @@ namespace NAudio.Telvotec.Tests
             Assert.Equal(0, control.TransmitQueueCount);
             control.Dispose();
             listener.Stop();
+
+            // in loopback mode a datagram is taken whole, zero bytes included
+            InterfaceDtmfControl bound = new InterfaceDtmfControl { NetworkProtocol = NetworkProtocolType.sip, Loopback = true };
+            List<byte[]> datagrams = new List<byte[]>();
+            bound.UnsolicitedDataReceived += (s, e) =>
+            {
+                lock (datagrams) datagrams.Add(e.Buffer.Skip(e.StartIndex).Take(e.StopIndex - e.StartIndex).ToArray());
+            };
+            bound.Connect("127.0.0.1", ClosedPort());
+            bound.AddCommandToTransmitQueue(new LineCommand("A\0B", false));   // sent to itself
+            for (int i = 0; i < 100 && datagrams.Count == 0; i++) Thread.Sleep(20);
+            Assert.Equal(Encoding.ASCII.GetBytes("A\0B\n"), datagrams.Single());
+            bound.Dispose();
         }
     }
 }

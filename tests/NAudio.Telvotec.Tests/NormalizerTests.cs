@@ -33,18 +33,18 @@ namespace NAudio.Telvotec.Tests
             return normalizer;
         }
 
-        private static short[] Run(Normalizer normalizer, short[] input)
+        private static short[] Run(Normalizer normalizer, short[] input, int rate = Rate, bool inPlace = false)
         {
             SynchronizationContext.SetSynchronizationContext(null);
-            normalizer.InputFilePath = TestAudio.WritePcm("in.wav", Rate, 1, input);
-            normalizer.OutputFilePath = TestAudio.TempPath("out.wav");
+            normalizer.InputFilePath = TestAudio.WritePcm("in.wav", rate, 1, input);
+            normalizer.OutputFilePath = inPlace ? normalizer.InputFilePath : TestAudio.TempPath("out.wav");
             ManualResetEvent done = new ManualResetEvent(false);
             normalizer.RunWorkerCompleted += (s, e) => done.Set();
             normalizer.Start();
             Assert.True(done.WaitOne(30000));
             using (WaveFileReader reader = new WaveFileReader(normalizer.OutputFilePath))
             {
-                Assert.Equal(Rate, reader.WaveFormat.SampleRate);
+                Assert.Equal(rate, reader.WaveFormat.SampleRate);
                 byte[] bytes = new byte[reader.Length];
                 reader.Read(bytes, 0, bytes.Length);
                 short[] samples = new short[bytes.Length / 2];
@@ -96,6 +96,11 @@ namespace NAudio.Telvotec.Tests
 
             short[] normalized = Run(Stages(n => { n.NormalizerEnabled = true; n.NormalizerFactor = 0.8f; }), TestAudio.Sine(Rate, 1, 0.5, 400, 0.25));
             Assert.InRange(Peak(normalized, 0, normalized.Length), 0.78, 0.81);
+            // a mono peak at an odd sample counts too; the file may be its own output
+            short[] odd = new short[Rate / 10];
+            odd[3] = 16384;
+            odd[4] = 8192;
+            Assert.InRange(Peak(Run(Stages(n => { n.NormalizerEnabled = true; n.NormalizerFactor = 0.8f; }), odd, inPlace: true), 0, odd.Length), 0.78, 0.81);
 
             short[] faded = Run(Stages(n => { n.FadeInOutEnabled = true; n.FadeIn = 50; n.FadeOut = 50; }), loud);
             int fade = Rate / 20;
@@ -103,6 +108,9 @@ namespace NAudio.Telvotec.Tests
             Assert.True(Peak(faded, fade / 2, fade / 10) < Peak(faded, fade, fade / 10));
             Assert.InRange(Peak(faded, fade * 2, fade), 0.85, 0.95);
             Assert.InRange(Peak(faded, faded.Length - fade / 10, fade / 10), 0, 0.1);
+            // sound shorter than the fade after leading silence
+            Assert.Equal(720, Run(Stages(n => { n.FadeInOutEnabled = true; n.FadeIn = 50; n.FadeOut = 50; }),
+                Join(new short[240], TestAudio.Sine(Rate, 1, 0.02, 400, 0.5))).Length);
         }
 
         [Fact]
@@ -113,6 +121,10 @@ namespace NAudio.Telvotec.Tests
             short[] output = Run(chain, Join(new short[Rate / 2], tone, new short[Rate]));
             Assert.InRange(output.Length, Rate * 0.9, Rate * 1.2);
             Assert.InRange(Peak(output, 0, output.Length), 0.9, 1.0);
+
+            // SameAsInput keeps the input's format with the resampler on
+            short[] narrow = TestAudio.Sine(8000, 1, 0.1, 400, 0.5);
+            Assert.Equal(narrow, Run(Stages(n => { n.ResamplerEnabled = true; n.OutputFormat = OutputFormatTypes.SameAsInput; }), narrow, 8000));
 
             // the default chain's output on speech holds no sample-to-sample jump of the size a 16-bit wrap makes
             MemoryStream speech = new MemoryStream();

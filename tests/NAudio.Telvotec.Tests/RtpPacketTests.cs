@@ -60,6 +60,8 @@ namespace NAudio.Telvotec.Tests
                 TestAudio.WritePcm("m.wav", 8000, 1, TestAudio.Sine(8000, 1, 0.1, 440, 0.5))));
             Assert.Equal(RtpPayloadAllType.μ_law, AudioOutputStream.GetRtpPayload(
                 TestAudio.WriteMuLaw("u.wav", TestAudio.Sine(8000, 1, 0.1, 440, 0.5))));
+            Assert.Equal(RtpPayloadAllType.PCM, AudioOutputStream.GetRtpPayload(
+                TestAudio.WritePcm("cd.wav", 44100, 2, new short[8])));
             Assert.Equal(RtpPayloadAllType.unknown, AudioOutputStream.GetRtpPayload(
                 TestAudio.WritePcm("s.wav", 22050, 1, TestAudio.Sine(22050, 1, 0.1, 440, 0.5))));
             Assert.Equal(RtpPayloadAllType.unknown, AudioOutputStream.GetRtpPayload(TestAudio.TempPath("missing.wav")));

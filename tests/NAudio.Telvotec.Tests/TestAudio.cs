@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using CommonLibrary.Protocol.XML;
+using NAudio.Codecs;
 using NAudio.Wave;
 using Xunit;
 
@@ -86,13 +89,22 @@ namespace NAudio.Telvotec.Tests
 
         public static string WriteMuLaw(string name, short[] samples)
         {
+            return WriteLaw(name, WaveFormat.CreateMuLawFormat(8000, 1), samples.Select(MuLawEncoder.LinearToMuLawSample));
+        }
+
+        /// <summary>24 kHz a-law.</summary>
+        public static string WriteALaw(string name, short[] samples)
+        {
+            return WriteLaw(name, WaveFormat.CreateALawFormat(24000, 1), samples.Select(ALawEncoder.LinearToALawSample));
+        }
+
+        private static string WriteLaw(string name, WaveFormat format, IEnumerable<byte> bytes)
+        {
             string path = TempPath(name);
-            using (WaveFileWriter writer = new WaveFileWriter(path, WaveFormat.CreateMuLawFormat(8000, 1)))
+            byte[] data = bytes.ToArray();
+            using (WaveFileWriter writer = new WaveFileWriter(path, format))
             {
-                foreach (short sample in samples)
-                {
-                    writer.WriteByte(NAudio.Codecs.MuLawEncoder.LinearToMuLawSample(sample));
-                }
+                writer.Write(data, 0, data.Length);
             }
             return path;
         }

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Text;
 using NAudio.Telvotec.AudioIo;
 using NAudio.Telvotec.mp3info;
 using Xunit;
@@ -44,6 +46,33 @@ namespace NAudio.Telvotec.Tests
             byte[] avi = { (byte)'R', (byte)'I', (byte)'F', (byte)'F', 4, 0, 0, 0, (byte)'A', (byte)'V', (byte)'I', (byte)' ' };
             Assert.Throws<InvalidDataException>(() => new WaveInfo(new MemoryStream(avi)));
             Assert.Throws<System.ArgumentNullException>(() => new WaveInfo(null));
+        }
+
+        [Fact]
+        public void ChunksBeforeTheDataAreSteppedOver()
+        {
+            MemoryStream file = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(file);
+            writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+            writer.Write(1664);
+            writer.Write(Encoding.ASCII.GetBytes("WAVEJUNK"));
+            writer.Write(8);
+            writer.Write(new byte[8]);
+            writer.Write(Encoding.ASCII.GetBytes("fmt "));
+            writer.Write(new int[] { 16, 0x10001, 8000, 16000, 0x100002 }.SelectMany(System.BitConverter.GetBytes).ToArray());
+            writer.Write(Encoding.ASCII.GetBytes("cue "));
+            writer.Write(4);
+            writer.Write(0);
+            writer.Write(Encoding.ASCII.GetBytes("data"));
+            writer.Write(1600);
+            writer.Write(new byte[1600]);
+            file.Position = 0;
+            WaveInfo info = new WaveInfo(file);
+            Assert.Equal(RtpPayloadType.PCM16bitBigEndianMono8kHz, info.RtpPayload);
+            Assert.Equal(0.1f, info.Duration, 3);
+            Assert.Equal(72, info.AudioStartIndex);
+            Assert.StartsWith("52494646", info.Header);                  // each ID as it stands in the file
+            Assert.Contains("4A554E4B", info.Header);
         }
     }
 }

@@ -162,7 +162,8 @@ namespace NAudio.Telvotec.AudioIo
 		{
 			string methodName = "::GetHashCode";
 			Debugging.TRACE_EVENT(TraceEventType.Verbose, eEventId.DEVICE, className + methodName);
-			return base.GetHashCode() + 1;
+			// From the values that equals compares, so equal instances hash alike.
+			return (this.AudioFileInfo == null ? 0 : this.AudioFileInfo.GetHashCode()) ^ this.Progress ^ this.Duration;
 		}
 
 		public override void WriteXml(XmlWriter writer)

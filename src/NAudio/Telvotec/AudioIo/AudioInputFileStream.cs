@@ -542,10 +542,9 @@ namespace NAudio.Telvotec.AudioIo
                 {
                     numberOfChannels = 1;
                 }
-                // The added term is sampleRate / numberOfChannels. It adds 0.5 before truncation
-                // for stereo and 1.0 for mono. So a mono frame of 1152 samples at 44100 Hz gives
-                // 2352 rather than 2351.
-                double tmp2 = (tmp + (double)sampleRate / numberOfChannels) / sampleRate;
+                // Adding half the sample rate before truncation rounds to the nearest tick, in
+                // mono as in stereo.
+                double tmp2 = (tmp + (double)sampleRate / 2) / sampleRate;
 
                 // The delta is stored and logged only when it changes, so the log shows rate or
                 // mode changes and not every frame.
@@ -706,6 +705,10 @@ namespace NAudio.Telvotec.AudioIo
                     FramePosition = 0;
                     AudioFramesSent = 0;
                     FrameSize = 0;
+                    if (InputStream != null)
+                    {
+                        InputStream.Dispose();
+                    }
                     InputStream = null;
                     BlockAlign = 0;
                     DataReady = false;

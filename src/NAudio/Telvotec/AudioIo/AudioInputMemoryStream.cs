@@ -309,10 +309,9 @@ namespace NAudio.Telvotec.AudioIo
             sampleRate = this.Mp3FileInfo.SampleRate;
             channelMode = this.Mp3FileInfo.ChannelMode;
 
+            // Adding half the sample rate before dividing rounds to the nearest tick.
             double mediaSampleCount = sampleCount * (double)90000;
             int divisor = 2;
-            if (channelMode == ChannelMode.Mono)
-                divisor = 1;
 
             this.RtpTimeStamp += (uint)(
                 (mediaSampleCount + sampleRate / (double)divisor) / sampleRate);

@@ -251,12 +251,13 @@ namespace NAudio.Telvotec.AudioIo
                 int bytesRead =
                     microphoneManager.ReadAudioFrame(ref outputBufferIndex, inputBuffer,
                     0, inputBuffer.Length);
-                // A short read is only logged. The remainder of the buffer keeps whatever bytes
-                // the previous frame left there, and the frame is still passed on.
+                // A short read is logged, and the rest of the frame is silence rather than what the
+                // previous frame left there.
                 if (bytesRead != inputBuffer.Length)
                 {
                     Debugging.TRACE_EVENT(TraceEventType.Warning, 4,
                         className + methodName + ": bytesRead != this.FrameSize");
+                    Array.Clear(inputBuffer, bytesRead, inputBuffer.Length - bytesRead);
                 }
                 // The stream is rewound every frame because the base read consumes it from the
                 // current position.

@@ -121,11 +121,15 @@ namespace NAudio.Telvotec.AudioIo
             Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_AUDIO, 
                 className + procedureName);
 
-            // Never opened or already closed: only the data-ready flag is cleared, and the base
-            // close is skipped.
+            // Never opened or already closed: the data-ready flag is cleared and any streaming
+            // stopped, and the base close is skipped.
             if (this.InputStream == null)
             {
                 this.DataReady = false;
+                if (networkAudioStreamListener != null)
+                {
+                    networkAudioStreamListener.StopStreaming();
+                }
                 return;
             }
 
@@ -202,8 +206,8 @@ namespace NAudio.Telvotec.AudioIo
             Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_AUDIO,
                 className + procedureName);
 
-            // Only the PropertyChanged subscription is removed here. The listener reference is
-            // then dropped, so later events find it null.
+            // Both listener subscriptions are removed here. The listener reference is then
+            // dropped, so later events find it null.
             base.Dispose();
 
             if (this.networkAudioStreamListener != null)
@@ -212,6 +216,11 @@ namespace NAudio.Telvotec.AudioIo
                 {
                     this.networkAudioStreamListener.PropertyChanged -= this.eventHandlerPropertyChanged;
                     this.eventHandlerPropertyChanged = null;
+                }
+                if (this.eventHandlerDataAvailable != null)
+                {
+                    this.networkAudioStreamListener.DataAvailable -= this.eventHandlerDataAvailable;
+                    this.eventHandlerDataAvailable = null;
                 }
 
                 this.networkAudioStreamListener = null;
@@ -330,13 +339,10 @@ namespace NAudio.Telvotec.AudioIo
             channelMode = this.Mp3FileInfo.ChannelMode;
 
             // The sample count is scaled to the 90 kHz RTP clock. Adding sampleRate/divisor before
-            // dividing rounds the result. Example: 1152 samples at 44100 Hz stereo gives
-            // (103680000 + 22050) / 44100 = 2351.5, truncated to 2351. In mono the full sampleRate
-            // is added, which gives (103680000 + 44100) / 44100 = 2352.
+            // dividing rounds the result, in mono as in stereo. Example: 1152 samples at 44100 Hz
+            // gives (103680000 + 22050) / 44100 = 2351.5, truncated to 2351.
             double mediaSampleCount = sampleCount * (double)90000;
             int divisor = 2;
-            if (channelMode == ChannelMode.Mono)
-                divisor = 1;
 
             this.RtpTimeStamp += (uint)(
                 (mediaSampleCount + sampleRate / (double)divisor) / sampleRate);

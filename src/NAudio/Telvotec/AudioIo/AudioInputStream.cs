@@ -1243,11 +1243,11 @@ using Timers = System.Timers;
                 if (this.ReadLength == 0){
                     return;
                 }
-                // The buffer index is reset so the next call starts a fresh frame.
+                // The buffer index is reset so the next call starts a fresh frame. The listener
+                // was already fed the uncompanded input while it was read.
                 this.compandBufferIndex = 0;
                 this.UpdateFrameDuration(); //持续时间
                 this.UpdateTimeStamp(); //更新时间戳
-                this.ListenToAudio(buffer, offset, this.ReadLength);
                 this.RecordAudio(buffer, offset, this.ReadLength);
             }catch (IOException e){
                 v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
@@ -1257,9 +1257,9 @@ using Timers = System.Timers;
         }//END compandInputStream
         /// <summary>
         /// Reads a 24 kHz law stream and keeps every mod-th byte. With mod 3 that gives 8 kHz: 2400
-        /// input bytes produce the 800-byte frame. Every input byte is also expanded to 16 bit,
-        /// high byte first, into the listen block, so 2400 inputs give the 4800 bytes that
-        /// GetCompandingBufferSize reserves.
+        /// input bytes produce the 800-byte frame. Every input byte is also expanded from its law
+        /// to 16 bit, low byte first, into the listen block, so 2400 inputs give the 4800 bytes
+        /// that GetCompandingBufferSize reserves.
         /// </summary>
         private void compandLaw(byte[] buffer, int offset, int mod){
             string TRACE_METHODNAME = "::compandLaw";
@@ -1284,9 +1284,10 @@ using Timers = System.Timers;
                         this.compandBuffer[this.compandBufferIndex++] = companded;
                         ++this.ReadLength;
                     }
-                    expanded = this.expand_μlaw(companded);
-                    bytes[writeIndex++] = (byte)(255 & (expanded >> 8));
+                    expanded = this.UnCompandedRtpPayload == RtpPayloadType.a_law8bitMono24kHz ?
+                        this.expand_Alaw(companded) : this.expand_μlaw(companded);
                     bytes[writeIndex++] = (byte)(255 & (expanded));
+                    bytes[writeIndex++] = (byte)(255 & (expanded >> 8));
                     readIndex++;
                 }
                 readIndex = writeIndex;
@@ -1299,8 +1300,7 @@ using Timers = System.Timers;
                 }//END Listen
             }//END not enough bytes
             // At end of input, a short frame is zero-filled to FrameSize. A frame that ended
-            // exactly at end of input reports ReadLength 0, and compandInputStream then skips
-            // timestamp, playback and recording.
+            // exactly at end of input is delivered as it is.
             if (this.Position >= this.Length){
                 //remaining bytes in the frame should not be counted
                 if (this.ReadLength < this.FrameSize){
@@ -1309,10 +1309,6 @@ using Timers = System.Timers;
                     while (this.ReadLength < this.FrameSize){
                         this.compandBuffer[this.ReadLength++] = 0x00;
                     }
-                } else{
-                    //doesn't say how many bytes were actually read so pure sized frames aren't necessary
-                    this.ReadLength = 0;
-                    return;
                 }
             }//END Position >= Length
             Array.Copy(this.compandBuffer, 0, buffer, offset, this.ReadLength);
@@ -1386,25 +1382,22 @@ using Timers = System.Timers;
                     while (this.ReadLength < this.FrameSize){
                         this.compandBuffer[this.ReadLength++] = 0x00;
                     }
-                } else{
-                    //doesn't say how many bytes were actually read so pure sized frames aren't necessary
-                    this.ReadLength = 0;
-                    return;
                 }
             }//END Position >= Length
                 Array.Copy(this.compandBuffer, 0, buffer, offset, this.ReadLength);
         }//END compandPcm
         /// <summary>
         /// Compresses a 16-bit linear sample to μ-law using a bias of 132 and the segment table
-        /// below. Example: 0 becomes 132, which is segment 0 with mantissa (132&gt;&gt;3)&amp;0xF =
-        /// 0, and 0 XOR 0xFF = 0xFF. expand_μlaw maps 0xFF back to 0.
+        /// below; the biased value is held in an int, and values past the table clip to 0x7F.
+        /// Example: 0 becomes 132, which is segment 0 with mantissa (132&gt;&gt;3)&amp;0xF = 0, and
+        /// 0 XOR 0xFF = 0xFF. expand_μlaw maps 0xFF back to 0.
         /// </summary>
-        private byte linear2ulaw(short pcm_val){
+        private byte linear2ulaw(int pcm_val){
             string TRACE_METHODNAME = "::linear2ulaw";
             v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             byte mask;
             if (pcm_val < 0){
-                pcm_val = (short)(132 - pcm_val);
+                pcm_val = 132 - pcm_val;
                 mask = 0x7F;
             } else{
                 pcm_val += 132;
@@ -1412,7 +1405,7 @@ using Timers = System.Timers;
             }
             byte seg = search(pcm_val);
             if (seg >= 8){ /* out of range */
-                return (byte)(0x6F ^ mask);
+                return (byte)(0x7F ^ mask);
             }
             var value = (byte)((seg << 4) | ((pcm_val >> (seg + 3)) & 0xF));
             return (byte)(value ^ mask);
@@ -1421,7 +1414,7 @@ using Timers = System.Timers;
         /// Returns the index of the first segment whose upper bound is at least val, or 8 when none
         /// is.
         /// </summary>
-        private byte search(short val){
+        private byte search(int val){
             string TRACE_METHODNAME = "::search";
             v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             for (byte ix = 0; ix < seg_end.Length; ix++){

@@ -162,6 +162,7 @@ namespace NAudio.Telvotec.AudioIo
         {
             string methodName = "::Open";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TRACE_ASTERISK, className + methodName);
+            SpeechSynthesizer synth = null;
             try
             {
                 // Reopening regenerates the audio from the current text and voice, so the old
@@ -175,7 +176,7 @@ namespace NAudio.Telvotec.AudioIo
 
                 // Initialize a new instance of the SpeechSynthesizer.
                 string msg;
-                SpeechSynthesizer synth = new SpeechSynthesizer();
+                synth = new SpeechSynthesizer();
                 // All format values come from one initializeEncoding case. Bits per sample is
                 // BytesPerSample × 8, e.g. 2 bytes gives 16 bits.
                 SpeechAudioFormatInfo format = new SpeechAudioFormatInfo(EncodingFormat, (int)SampleRate, BytesPerSample * 8, ChannelCount, AverageBytesPerSecond, BlockAlign, null);
@@ -235,7 +236,11 @@ namespace NAudio.Telvotec.AudioIo
             catch (Exception ex)
             {
                 Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TRACE_ERROR, className + methodName + ": " + ex.ToString());
-                // Any failure while opening closes the stream.
+                // Any failure while opening releases the synthesizer and closes the stream.
+                if (synth != null)
+                {
+                    synth.Dispose();
+                }
                 Close();
             }
         }

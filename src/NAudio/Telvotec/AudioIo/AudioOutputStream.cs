@@ -720,7 +720,7 @@ namespace				NAudio.Telvotec.AudioIo
 								&& wavInfo.BytesPerSample == 2
 								&& wavInfo.SampleRate == 44100)
 							{
-								return RtpPayloadAllType.PCM16bitBigEndianStereo48kHz;
+								return RtpPayloadAllType.PCM;
 							}
 						
 							// None found

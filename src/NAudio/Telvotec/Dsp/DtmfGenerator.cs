@@ -202,13 +202,17 @@ namespace NAudio.Telvotec.Dsp
             Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)Trace.PROC_BEGIN, (className + methodName));
 
             // The worker is stopped first so it cannot write into the manager after the manager is
-            // disposed.
-            disposeDtmfStreamThread();
-
-            if (audioOutputDeviceManager != null)
+            // disposed; the lock waits for a fill in progress.
+            lock (dtmfKeys)
             {
-                audioOutputDeviceManager.Dispose();
-                audioOutputDeviceManager = null;
+                disposeDtmfStreamThread();
+
+                if (audioOutputDeviceManager != null)
+                {
+                    audioOutputDeviceManager.PropertyChanged -= EventHandlerAudioDeviceManagerPropertyChanged;
+                    audioOutputDeviceManager.Dispose();
+                    audioOutputDeviceManager = null;
+                }
             }
         }
         #region add keys to play
@@ -222,8 +226,11 @@ namespace NAudio.Telvotec.Dsp
             Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)Trace.PROC_BEGIN, (className + methodName));
 
             // Keys are appended to the queue and played in order. If playback is already running,
-            // it takes them up on the next fill.
-            dtmfKeys.AddRange(collection);
+            // it takes them up on the next fill. The queue is locked against the worker's fills.
+            lock (dtmfKeys)
+            {
+                dtmfKeys.AddRange(collection);
+            }
 
             //// now if inactive, start
             if (!IsActive)
@@ -238,7 +245,10 @@ namespace NAudio.Telvotec.Dsp
         {
             string methodName = "::" + "AddDtmfKey";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)Trace.PROC_BEGIN, (className + methodName));
-            dtmfKeys.Add(key);
+            lock (dtmfKeys)
+            {
+                dtmfKeys.Add(key);
+            }
 
             // now if inactive, start
             if (!IsActive)
@@ -262,7 +272,10 @@ namespace NAudio.Telvotec.Dsp
             keyDown = true;
 
             //add the tone to play
-            dtmfKeys.Add(key);
+            lock (dtmfKeys)
+            {
+                dtmfKeys.Add(key);
+            }
 
             // now if inactive, start
             if (!IsActive)
@@ -333,9 +346,12 @@ namespace NAudio.Telvotec.Dsp
             // cleared queue and leaves its loop.
             base.Stop();
 
-            keyDown = false;
-            dtmfKeys.Clear();
-            index = 0;
+            lock (dtmfKeys)
+            {
+                keyDown = false;
+                dtmfKeys.Clear();
+                index = 0;
+            }
 
             if (audioOutputDeviceManager != null)
                 audioOutputDeviceManager.ClearBuffer();
@@ -350,8 +366,9 @@ namespace NAudio.Telvotec.Dsp
             string methodName = "::" + "UpdateWaveFormat";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)Trace.PROC_BEGIN, (className + methodName));
 
-            // Sample counts are OnTime and OffTime in ms times the rate in kHz. For 100 ms this
-            // gives 800 samples at 8 kHz, 2400 at 24 kHz, 4410 at 44.1 kHz and 4800 at 48 kHz.
+            // Sample counts are OnTime and OffTime in ms times the rate in kHz, times 2 for the two
+            // channels above 24 kHz. For 100 ms this gives 800 samples at 8 kHz, 2400 at 24 kHz,
+            // 8820 at 44.1 kHz and 9600 at 48 kHz; the stereo counts are even, whole frames.
             switch (SampleRate)
             {
                 case SampleRatesSupportedType.eightK:
@@ -363,12 +380,12 @@ namespace NAudio.Telvotec.Dsp
                     offSampleCount = OffTime * (int)48000 / 2000;
                     break;
                 case SampleRatesSupportedType.fortyfourK:
-                    onSampleCount = OnTime * (int)176400 / 4000;
-                    offSampleCount = OffTime * (int)176400 / 4000;
+                    onSampleCount = OnTime * (int)176400 / 4000 * 2;
+                    offSampleCount = OffTime * (int)176400 / 4000 * 2;
                     break;
                 case SampleRatesSupportedType.fortyeightK:
-                    onSampleCount = OnTime * (int)192000 / 4000;
-                    offSampleCount = OffTime * (int)192000 / 4000;
+                    onSampleCount = OnTime * (int)192000 / 4000 * 2;
+                    offSampleCount = OffTime * (int)192000 / 4000 * 2;
                     break;
                 default:
                     throw new NotSupportedException(className + methodName);
@@ -400,7 +417,7 @@ namespace NAudio.Telvotec.Dsp
             string methodName = "::" + "generateDtmf";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)Trace.PROC_BEGIN, (className + methodName));
 
-            if (AudioOutputDeviceManager == null)
+            if (audioOutputDeviceManager == null)
                 return;
 
             //total number of bytes added
@@ -592,10 +609,14 @@ namespace NAudio.Telvotec.Dsp
             if (dtmfStreamThread == null)
                 return;
 
-            // RunWorkerAsync throws if the worker is already busy, so a second start is ignored
-            // here.
+            // RunWorkerAsync throws if the worker is already busy. A busy worker here was
+            // cancelled by Stop and is still finishing, so a new worker takes over.
             if (dtmfStreamThread.IsBusy)
-                return;
+            {
+                dtmfStreamThread = new BackgroundWorker();
+                dtmfStreamThread.DoWork += dtmfStreamThread_DoWork;
+                dtmfStreamThread.WorkerSupportsCancellation = true;
+            }
 
             dtmfStreamThread.RunWorkerAsync();
             Debugging.TRACE_EVENT(TraceEventType.Start, (int)TraceEventType.Start, (className + methodName));
@@ -667,17 +688,21 @@ namespace NAudio.Telvotec.Dsp
             string methodName = "::" + "dtmfStreamThread_DoWork";
 
             string message;
+            BackgroundWorker worker = (BackgroundWorker)sender;
             
             Debugging.TRACE_EVENT(TraceEventType.Start, (int)TraceEventType.Start, (className + methodName));
 
             try
             {
-                // The loop ends on cancellation or when the worker reference is cleared by
-                // dispose.
-                while (dtmfStreamThread != null && !(dtmfStreamThread.CancellationPending))
+                // The loop ends on cancellation, or when the worker reference is cleared by
+                // dispose or handed to a new worker.
+                while (dtmfStreamThread == worker && !(worker.CancellationPending))
                 {
                     //this is where we add the generated dtmf 
-                    generateDtmf();
+                    lock (dtmfKeys)
+                    {
+                        generateDtmf();
+                    }
 
                     // ensure waveOutDevice thread has a chance to play the samples in buffer
                     Thread.Sleep(20);
@@ -685,11 +710,13 @@ namespace NAudio.Telvotec.Dsp
             }
             catch (Exception exception)
             {
-                // Any exception ends the worker after it is traced. Nothing restarts it until
-                // Start is called again.
+                // Any exception ends the worker after it is traced, and playback stops so that
+                // the next key starts it again.
                 message = exception.ToString();
 
                 Debugging.TRACE_EVENT(TraceEventType.Error, (int)Trace.ERROR, className + methodName + message);
+                if (dtmfStreamThread == worker)
+                    Stop();
             }
 
             Debugging.TRACE_EVENT(TraceEventType.Stop, (int)TraceEventType.Stop, (className + methodName));

@@ -298,7 +298,8 @@ namespace NAudio.Telvotec.Dsp
             MakeUpGain = 0;
             AttackTime = 0.01f;
             ReleaseTime = 0.1f;
-            Ratio = 0;
+            // 1:1 until a caller sets a ratio; a ratio of 0 would divide by zero in the gain.
+            Ratio = 1;
 
             Mix = 1;
         }

@@ -173,8 +173,8 @@ namespace NAudio.Telvotec.Dsp
                 throw new FileNotFoundException(InputFilePath);
             }
 
-            // Verify output file
-            if (File.Exists(OutputFilePath))
+            // Verify output file; an output that is the input itself is kept until it is replaced.
+            if (File.Exists(OutputFilePath) && OutputFilePath != InputFilePath)
             {
                 try
                 {
@@ -352,8 +352,9 @@ namespace NAudio.Telvotec.Dsp
                 default:
                     Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)TraceEventType.Verbose, className + procName +
                         ": Output format not supported. Defaulting to " + DEFAULT_OUTPUT_FORMAT.ToString());
-                    // Unlisted formats such as Mp3 or SameAsInput produce 24000 Hz 16-bit mono WAV
-                    // data, while outputFormat still records the requested value.
+                    // Unlisted formats such as Mp3 produce 24000 Hz 16-bit mono WAV data, while
+                    // outputFormat still records the requested value. SameAsInput skips the
+                    // resampler, so the input's format is kept.
                     OutputSampleRate = SampleRatesSupportedType.twentyfourK;
                     OutputBitDepth = 16;
                     OutputChannelCount = 1;
@@ -393,6 +394,7 @@ namespace NAudio.Telvotec.Dsp
             {
                 string message = "Please select another file." + Environment.NewLine + ex.ToString();
                 Debugging.TRACE_EVENT(TraceEventType.Warning, (int)TraceEventType.Warning, className + procName + ": " + message);
+                throw;
             }
         }
 
@@ -1080,7 +1082,7 @@ namespace NAudio.Telvotec.Dsp
             float rightMaxValue = 0.00f;
             int i = 0;
             // First pass: finds the absolute peak per channel. Even indices count as left and odd
-            // as right, so for mono both maxima come from alternating samples.
+            // as right; for mono the two are joined after the pass.
             while (!worker.CancellationPending && audioFileReader.Position < audioFileReader.Length)
             {
                 long position = audioFileReader.Position;
@@ -1110,17 +1112,22 @@ namespace NAudio.Telvotec.Dsp
                 }
             }
 
+            if (inputFileWaveFormat.Channels == 1)
+            {
+                leftMaxValue = Math.Max(leftMaxValue, rightMaxValue);
+            }
+
             // The reader is rewound so the second pass scales the same samples the first pass
             // measured.
             audioFileReader.Seek(0, SeekOrigin.Begin);
 
             initializeWaveFileWriter(normalizedFile, inputFileWaveFormat);
             // The gain brings the peak to NormalizerFactor of full scale; e.g. peak 0.25 with
-            // factor 1.0 gives a multiplier of 4.0. All-silent input leaves the max at 0 and gives
-            // an infinite multiplier.
-            float leftMultiplier = (1.00f / leftMaxValue);
+            // factor 1.0 gives a multiplier of 4.0. A silent channel keeps the factor alone, so its
+            // zeros stay zeros.
+            float leftMultiplier = leftMaxValue > 0 ? (1.00f / leftMaxValue) : 1.00f;
             leftMultiplier *= NormalizerFactor;
-            float rightMultiplier = (1.00f / rightMaxValue);
+            float rightMultiplier = rightMaxValue > 0 ? (1.00f / rightMaxValue) : 1.00f;
             rightMultiplier *= NormalizerFactor;
             while (!worker.CancellationPending && audioFileReader.Position < audioFileReader.Length)
             {
@@ -1561,7 +1568,7 @@ namespace NAudio.Telvotec.Dsp
                 }
             }
             
-            int fadeInSampleStop = i + fadeInSampleCount;
+            int fadeInSampleStop = Math.Min(i + fadeInSampleCount, readCount);
             int j = 0;
             while (!worker.CancellationPending && i < fadeInSampleStop)
             {
@@ -2011,7 +2018,7 @@ namespace NAudio.Telvotec.Dsp
                     }
                 }
 
-                if (ResamplerEnabled && !backgroundWorkerNormalize.CancellationPending)
+                if (ResamplerEnabled && outputFormat != OutputFormatTypes.SameAsInput && !backgroundWorkerNormalize.CancellationPending)
                 {
                     if (!backgroundWorkerNormalize.CancellationPending)
                     {
@@ -2226,14 +2233,16 @@ namespace NAudio.Telvotec.Dsp
                     }
                 }
 
+                // A cancelled run reports itself as cancelled.
+                e.Cancel = backgroundWorkerNormalize.CancellationPending;
+
                 // Check if we succeeded
                 if (File.Exists(normalizeInputFile))
                 {
-                    // File.Copy with no overwrite flag throws if OutputFilePath exists; Start
-                    // deletes that file beforehand for this reason.
-                    if (!backgroundWorkerNormalize.CancellationPending)
+                    // The result replaces OutputFilePath, which may be the input file itself.
+                    if (!backgroundWorkerNormalize.CancellationPending && normalizeInputFile != OutputFilePath)
                     {
-                        File.Copy(normalizeInputFile, OutputFilePath);
+                        File.Copy(normalizeInputFile, OutputFilePath, true);
                     }
 
                     // Cleanup
@@ -2253,6 +2262,9 @@ namespace NAudio.Telvotec.Dsp
             }
             catch (ApplicationException ex)
             {
+                // The stage's reader and writer are released so that its files can be removed.
+                closeAudioFileReader();
+                closeWaveFileWriter();
                 stopwatchString = ex.Message;
                 string title = "Audio Format Error";
                 MessageBoxIcon icon = MessageBoxIcon.Error;
@@ -2272,9 +2284,13 @@ namespace NAudio.Telvotec.Dsp
                 }
                 Debugging.TRACE_EVENT(TraceEventType.Warning, (int)TraceEventType.Warning, className + procName +
                     ": " + ex.Message);
+                // The caller learns of the failure through RunWorkerCompleted's Error.
+                throw;
             }
             catch (IOException ex)
             {
+                closeAudioFileReader();
+                closeWaveFileWriter();
                 stopwatchString = "An error occurred while trying to open the following audio file:" +
                     Environment.NewLine + normalizeInputFile + Environment.NewLine + ex.Message;
                 string title = "Audio Format Error";
@@ -2295,9 +2311,12 @@ namespace NAudio.Telvotec.Dsp
                 }
                 Debugging.TRACE_EVENT(TraceEventType.Warning, (int)TraceEventType.Warning, className + procName +
                     ": " + stopwatchString);
+                throw;
             }
             catch (Exception ex)
             {
+                closeAudioFileReader();
+                closeWaveFileWriter();
                 stopwatchString = "An error occurred while trying to open the following audio file:" +
                     Environment.NewLine + normalizeInputFile + Environment.NewLine + ex.Message;
                 string title = "Error";
@@ -2318,6 +2337,7 @@ namespace NAudio.Telvotec.Dsp
                 }
                 Debugging.TRACE_EVENT(TraceEventType.Warning, (int)TraceEventType.Warning, className + procName +
                     ": " + stopwatchString);
+                throw;
             }
         }
 

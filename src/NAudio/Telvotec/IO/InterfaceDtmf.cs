@@ -706,7 +706,14 @@ namespace NAudio.Telvotec.IO
                     // sockets go straight to Close.
                     if (Socket.Connected && NetworkProtocol == NetworkProtocolType.Tcp)
                     {
-                        Socket.Shutdown(SocketShutdown.Both);
+                        try
+                        {
+                            Socket.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                            // The peer already dropped the connection; the socket is closed below.
+                        }
                     }
 
                     // Close(50) allows up to 50 ms for queued data to be sent before the socket is
@@ -726,8 +733,8 @@ namespace NAudio.Telvotec.IO
             }
 
             // Runs after the socket was cleared above, so Connected is false whenever the close
-            // succeeded, and this message is logged only if the close failed partway.
-            if (Connected)
+            // succeeded, and this message is logged then.
+            if (!Connected)
             {
                 string message = ": Closed the " + NetworkProtocol.ToString() + " network connection to the remote host at " + this.RemoteIpAddress + ":" + this.RemotePort;
 
@@ -1003,29 +1010,27 @@ namespace NAudio.Telvotec.IO
                     break;
 
                 case XML_RemotePort:
-                    // Hashtable values arrive as double, as produced by a JSON number, and are
-                    // truncated to int. For example 5060.0 gives 5060. A boxed int here would fail
-                    // the cast.
-                    RemotePort = (int)((double)entry.Value);
+                    // Numbers arrive as double from JSON and as int from ToHashtable; both
+                    // convert. For example 5060.0 gives 5060.
+                    RemotePort = Convert.ToInt32(entry.Value);
                     break;
 
                 case XML_NetworkProtocol:
-                    // The protocol is stored as its numeric enum value, but ToHashtable adds the
-                    // enum itself, so a table must pass through a numeric form before it reads
-                    // back here.
-                    NetworkProtocol = (NetworkProtocolType)((int)((double)entry.Value));
+                    // The protocol is stored as its numeric enum value; the enum that ToHashtable
+                    // adds converts too.
+                    NetworkProtocol = (NetworkProtocolType)Convert.ToInt32(entry.Value);
                     break;
 
                 case XML_SocketTimeOut:
-                    SocketTimeOut = (int)((double)entry.Value);
+                    SocketTimeOut = Convert.ToInt32(entry.Value);
                     break;
 
                 case XML_SendBufferSize:
-                    SendBufferSize = (int)((double)entry.Value);
+                    SendBufferSize = Convert.ToInt32(entry.Value);
                     break;
 
                 case XML_MulticastTimeToLive:
-                    MulticastTimeToLive = (int)((double)entry.Value);
+                    MulticastTimeToLive = Convert.ToInt32(entry.Value);
                     break;
 
                 default:
@@ -1093,7 +1098,7 @@ namespace NAudio.Telvotec.IO
                 {
                     Debugging.TRACE_EVENT(TraceEventType.Warning, TRACE_ID_WARNING,
                                           className + method + ": Failed to connect to new RemoteEndPoint: " +
-                                          value.ToString() + ", old value: " + oldEndPoint.ToString() + ", because " + ex.ToString());
+                                          address + ":" + port + ", old value: " + oldEndPoint.ToString() + ", because " + ex.ToString());
                 }
             }
 

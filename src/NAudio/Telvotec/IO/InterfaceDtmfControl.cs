@@ -264,15 +264,15 @@ namespace NAudio.Telvotec.IO
 
 
 			// The queue head at [0] is the command in flight, so the duplicate scan stops at index
-			// 1 and never compares against it; a match among the waiting commands drops the new
-			// one without queuing it. This runs regardless of the DiscardDuplicateCommands value.
+			// 1 and never compares against it; with DiscardDuplicateCommands set, a match among
+			// the waiting commands drops the new one without queuing it.
 			lock(transmitQueueLock)
 			{
 				Debugging.TRACE_EVENT(System.Diagnostics.TraceEventType.Verbose, Debugging.MAIN_APP_TRACE, className + SUB_NAME + ": locked");
 				#region try to remove duplicate commands
 				try
 				{
-					for (int i = this.transmitQueue.Count - 1; i > 0; i--)
+					for (int i = this.transmitQueue.Count - 1; i > 0 && this.DiscardDuplicateCommands; i--)
 					{
 						if (transmitQueue[i].Equals(deviceCommand))
 						{
@@ -841,9 +841,8 @@ namespace NAudio.Telvotec.IO
 			switch((string)entry.Key)
 			{
 				case InterfaceDtmfControl.XML_ResponseTimeoutRetries:
-					// Hashtable values are expected boxed as double; unboxing any other type
-					// throws InvalidCastException.
-					this.ResponseTimeoutRetries = (int) ((double) entry.Value);
+					// An int from ToHashtable and a double from JSON both convert.
+					this.ResponseTimeoutRetries = Convert.ToInt32(entry.Value);
 					break;
 				case InterfaceDtmfControl.XML_ResponseTimeoutTimerInterval:
 					this.ResponseTimeoutTimerInterval = (int) ((double) entry.Value);
@@ -1435,18 +1434,9 @@ namespace NAudio.Telvotec.IO
 				}
 				try
 				{
-					// NUL terminate it
-					int terminationIndex = 0;
-					while (terminationIndex < this.receiveBuffer.Buffer.Length)
-					{
-						// examine looking for a null-received byte
-						if (this.receiveBuffer.Buffer[terminationIndex] == 0)
-						{
-							break;
-						}
-						terminationIndex++;
-					}
-					int bytesReceived = terminationIndex;
+					// Ending the receive gives the datagram's length and releases the operation.
+					System.Net.EndPoint endPoint = this.RemoteEndPoint;
+					int bytesReceived = this.receiveBuffer.WorkSocket.EndReceiveFrom(ar, ref endPoint);
 
 					this.receiveBuffer.StopIndex += bytesReceived;
 					this.processReceiveBuffer();

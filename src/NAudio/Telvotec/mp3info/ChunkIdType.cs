@@ -73,11 +73,11 @@ namespace NAudio.Telvotec.mp3info
         /// <summary>
         /// RIFF - JUNK
         /// </summary>
-        JUNK = 1263424842,
+        JUNK = 1247104587,
 
         /// <summary>
         /// RIFF - PAD
         /// </summary>
-        PAD = 541344080
+        PAD = 1346454560
     };
 }

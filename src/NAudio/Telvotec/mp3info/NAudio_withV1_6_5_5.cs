@@ -177,7 +177,8 @@ namespace NAudio.Telvotec.mp3info
         {
             string func = "::GetHashCode";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, 16, className + func);
-            return base.GetHashCode();
+            // Built from the five fields that Equals(Mp3FrameInfo) compares.
+            return BitRate ^ SampleRate ^ ((int)ChannelMode << 24) ^ ((int)MpegLayer << 26) ^ ((int)MpegVersion << 28);
         }
         #endregion Method
     }

@@ -175,10 +175,10 @@ namespace NAudio.Telvotec.mp3info
 
                 try
                 {
-                    // Upper-casing lets "fmt ", "data" and "fact" match the upper-case enum names.
-                    // Enum.Parse throws for any ID not in ChunkIdType, including IDs with trailing
-                    // spaces unless the enum defines them.
-                    chunkId = (ChunkIdType)Enum.Parse(typeof(ChunkIdType), chunkIdString.ToUpper());
+                    // The case is ignored, so "fmt ", "data" and "fact" match the upper-case enum
+                    // names and "cue " the lower-case one. Enum.Parse throws for any ID not in
+                    // ChunkIdType.
+                    chunkId = (ChunkIdType)Enum.Parse(typeof(ChunkIdType), chunkIdString.ToUpper(), true);
                 }
                 catch (Exception)
                 {
@@ -242,21 +242,17 @@ namespace NAudio.Telvotec.mp3info
                     case ChunkIdType.LIST:
                         chunk = new ChunkType_LIST(binReader);
                         break;
-                    // These chunk types are recognised but not consumed, so their body bytes stay
-                    // in the stream and are read as the next chunk ID.
+                    // These chunk types are recognised but not parsed: the size is read and the
+                    // body skipped.
                     case ChunkIdType.slnt:
-                        break;
                     case ChunkIdType.cue:
-                        break;
                     case ChunkIdType.plst:
-                        break;
                     case ChunkIdType.labl:
-                        break;
                     case ChunkIdType.note:
-                        break;
                     case ChunkIdType.ltxt:
-                        break;
                     case ChunkIdType.smpl:
+                        chunk = new ChunkType(chunkId, binReader);
+                        binReader.BaseStream.Seek(chunk.ChunkDataSize, SeekOrigin.Current);
                         break;
                     case ChunkIdType.JUNK:
                         chunk = new ChunkType_JUNK(binReader);
