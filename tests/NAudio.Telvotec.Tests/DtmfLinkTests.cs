@@ -202,7 +202,7 @@ namespace NAudio.Telvotec.Tests
             Assert.Equal("PLAY 2", ReadLine(fromLink));
             device.Send(Encoding.ASCII.GetBytes("OK 2\n"));
             for (int i = 0; i < 100 && control.TransmitQueueCount > 0; i++) Thread.Sleep(20);
-            Assert.Equal(new[] { "OK 5", "OK 2", "OK 2" }, received);
+            lock (received) Assert.Equal(new[] { "OK 5", "OK 2", "OK 2" }, received);
             Assert.True(empty >= 1);
 
             control.AddCommandToTransmitQueue(new LineCommand("STOP", false));     // no answer awaited
@@ -210,13 +210,13 @@ namespace NAudio.Telvotec.Tests
             Assert.Equal("STOP", ReadLine(fromLink));
             device.Send(Encoding.ASCII.GetBytes("RING"));
             for (int i = 0; i < 100 && unsolicited.Count == 0; i++) Thread.Sleep(20);
-            Assert.Equal(new[] { "RING" }, unsolicited);
+            lock (unsolicited) Assert.Equal(new[] { "RING" }, unsolicited);
 
             control.ResponseTimeoutTimerInterval = 200;
             control.AddCommandToTransmitQueue(new LineCommand("PING", true));
             for (int sent = 0; sent < control.ResponseTimeoutRetries; sent++) Assert.Equal("PING", ReadLine(fromLink));
             for (int i = 0; i < 100 && timeouts.Count == 0; i++) Thread.Sleep(20);
-            Assert.IsType<TimeoutException>(timeouts.Single());
+            lock (timeouts) Assert.IsType<TimeoutException>(timeouts.Single());
             Assert.Equal(0, control.TransmitQueueCount);
             control.Dispose();
             listener.Stop();
@@ -231,7 +231,7 @@ namespace NAudio.Telvotec.Tests
             bound.Connect("127.0.0.1", ClosedPort());
             bound.AddCommandToTransmitQueue(new LineCommand("A\0B", false));   // sent to itself
             for (int i = 0; i < 100 && datagrams.Count == 0; i++) Thread.Sleep(20);
-            Assert.Equal(Encoding.ASCII.GetBytes("A\0B\n"), datagrams.Single());
+            lock (datagrams) Assert.Equal(Encoding.ASCII.GetBytes("A\0B\n"), datagrams.Single());
             bound.Dispose();
         }
     }
