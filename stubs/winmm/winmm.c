@@ -73,6 +73,7 @@ typedef struct device {
     WAVEHDR *current;
     int running;      /* output: not paused; input: started */
     int closing;
+    int calling;      /* a WOM_DONE/WIM_DATA callback is running */
     uint32_t bytesPerSecond;
     WAVECALLBACK callback;
     uintptr_t instance;
@@ -114,9 +115,13 @@ typedef struct {
     WAVEHDR *header;
 } CALL;
 
+/* the device whose callback this thread runs, so that a reset from inside it does not wait */
+static __thread DEVICE *calling_device;
+
 static void *call_back(void *arg)
 {
     CALL *call = (CALL *)arg;
+    calling_device = call->device;
     call->device->callback(call->device, call->message, call->device->instance, call->header, 0);
     return NULL;
 }
@@ -175,9 +180,12 @@ static void *worker(void *arg)
         if (d->input)
             h->dwBytesRecorded = h->dwBufferLength;
         h->dwFlags = (h->dwFlags | WHDR_DONE) & ~WHDR_INQUEUE;
+        d->calling = 1;
         pthread_mutex_unlock(&d->lock);
         callback_on_own_thread(d, d->input ? WIM_DATA : WOM_DONE, h);
         pthread_mutex_lock(&d->lock);
+        d->calling = 0;
+        pthread_cond_broadcast(&d->wake);
     }
     pthread_mutex_unlock(&d->lock);
     /* the thread owns the device once it is closed */
@@ -239,6 +247,14 @@ static uint32_t open_device(DEVICE **handle, intptr_t id, const WAVEFORMATEX *fo
     return MMSYSERR_NOERROR;
 }
 
+/* Waits, with the lock held, until no callback runs, as a reset or close on Windows returns
+ * only after the driver is done with the buffers; from inside the callback it does not wait. */
+static void wait_for_callback(DEVICE *d)
+{
+    while (d->calling && calling_device != d)
+        pthread_cond_wait(&d->wake, &d->lock);
+}
+
 static uint32_t close_device(DEVICE *d)
 {
     if (!d)
@@ -247,6 +263,7 @@ static uint32_t close_device(DEVICE *d)
     uintptr_t instance = d->instance;
     int input = d->input;
     pthread_mutex_lock(&d->lock);
+    wait_for_callback(d);
     d->closing = 1;
     d->count = 0;
     d->current = NULL;
@@ -263,6 +280,7 @@ static uint32_t reset_device(DEVICE *d)
     if (!d)
         return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->lock);
+    wait_for_callback(d);
     for (i = 0; i < d->count; i++)
         d->queue[i]->dwFlags = (d->queue[i]->dwFlags | WHDR_DONE) & ~WHDR_INQUEUE;
     if (d->current)
