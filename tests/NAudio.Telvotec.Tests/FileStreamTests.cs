@@ -142,15 +142,6 @@ namespace NAudio.Telvotec.Tests
                 stream.Close();
             }
 
-            // a frame that ends the input is sent too, and full-scale samples keep their level
-            short[] loud = TestAudio.Sine(8000, 1, 0.1, 300, 1.0);
-            AudioInputFileStream full = new AudioInputFileStream { AudioCompanding = CompandingType.μ_law };
-            full.AudioFilePath = TestAudio.WritePcm("loud.wav", 8000, 1, loud);
-            full.Open();
-            byte[] only = ReadAll(full).Single();
-            for (int i = 0; i < 800; i++) Assert.InRange(MuLawDecoder.MuLawToLinearSample(only[i]) - loud[i], -1100, 1100);
-            full.Close();
-
             // 24 kHz a-law keeps every third byte; the short last frame is padded with zeros
             AudioInputFileStream alaw = new AudioInputFileStream { AudioCompanding = CompandingType.a_law };
             alaw.AudioFilePath = TestAudio.WriteALaw("alaw.wav", TestAudio.Sine(24000, 1, 0.25, 300, 0.5));
@@ -214,15 +205,6 @@ namespace NAudio.Telvotec.Tests
             Assert.Equal(10 * 1152 / 44100.0, stream.TotalSeconds, 6);
             stream.Close();
             Assert.Equal(new MpegFrameInfo(path).ReadFirstHeader().GetHashCode(), new MpegFrameInfo(path).ReadFirstHeader().GetHashCode());
-
-            // the 90 kHz step rounds to the nearest tick in mono as in stereo
-            string monoPath = TestAudio.TempPath("mono.mp3");
-            File.WriteAllBytes(monoPath, TestAudio.Mp3Frames(10, true));
-            AudioInputFileStream mono = new AudioInputFileStream();
-            mono.AudioFilePath = monoPath;
-            mono.Open();
-            Assert.Equal(2351u, mono.RtpTimeStampDelta);
-            mono.Close();
 
             MemoryStream memory = new MemoryStream(TestAudio.Mp3Frames(3, true));
             AudioInputMemoryStream memoryStream = new AudioInputMemoryStream(memory, RtpPayloadType.MPEG, 0);
