@@ -7,6 +7,7 @@
  * Output bytes are appended to the file named by $WINMM_STANDIN_OUT (if set); input bytes come
  * from the raw file named by $WINMM_STANDIN_IN, looping, or are silence.
  */
+#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -247,12 +248,18 @@ static uint32_t open_device(DEVICE **handle, intptr_t id, const WAVEFORMATEX *fo
     return MMSYSERR_NOERROR;
 }
 
-/* Waits, with the lock held, until no callback runs, as a reset or close on Windows returns
- * only after the driver is done with the buffers; from inside the callback it does not wait. */
+/* Waits, with the lock held, until no callback runs, so that the caller does not free buffers
+ * under it; from inside the callback it does not wait, and after half a second it gives up, so
+ * that a callback that cannot run (its caller holds a lock it needs, or the runtime is unloading)
+ * does not hang the caller. */
 static void wait_for_callback(DEVICE *d)
 {
+    struct timespec until;
+    clock_gettime(CLOCK_REALTIME, &until);
+    add_ns(&until, 0.5);
     while (d->calling && calling_device != d)
-        pthread_cond_wait(&d->wake, &d->lock);
+        if (pthread_cond_timedwait(&d->wake, &d->lock, &until) == ETIMEDOUT)
+            break;
 }
 
 static uint32_t close_device(DEVICE *d)
