@@ -178,7 +178,7 @@ namespace NAudio.Telvotec.mp3info
                     // The case is ignored, so "fmt ", "data" and "fact" match the upper-case enum
                     // names and "cue " the lower-case one. Enum.Parse throws for any ID not in
                     // ChunkIdType.
-                    chunkId = (ChunkIdType)Enum.Parse(typeof(ChunkIdType), chunkIdString.ToUpper(), true);
+                    chunkId = (ChunkIdType)Enum.Parse(typeof(ChunkIdType), chunkIdString, true);
                 }
                 catch (Exception)
                 {
