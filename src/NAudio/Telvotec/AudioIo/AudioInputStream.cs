@@ -5,9 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using v4 = CommonLibrary;
 using Debugging = CommonLibrary.Debugging;
-using v5 = CommonLibrary.Protocol.JSON;
+using CommonLibrary.Protocol.JSON;
 
 using System.Runtime.InteropServices;
 
@@ -22,7 +21,7 @@ using Timers = System.Timers;
 
     /// <summary>Represents an AudioInputStream</summary>
     [XmlRoot("AudioInputStream")]
-    public class AudioInputStream : v5.JsonSerializableBase, IDisposable, IAudioInputStream{
+    public class AudioInputStream : JsonSerializableBase, IDisposable, IAudioInputStream{
         #region Properties
         [XmlIgnore]
         public RtpPayloadType RtpPayload{
@@ -103,7 +102,7 @@ using Timers = System.Timers;
         public long Position{
             get{
                 if (InputStream == null){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                    Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                         className + "::Position.get: InputStream == null");
                     return 0;
                 }
@@ -119,7 +118,7 @@ using Timers = System.Timers;
         public virtual long Length{
             get{
                 if (InputStream == null){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                    Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                         className + "::Length.get: InputStream == null");
                     return 0;
                 }
@@ -217,7 +216,7 @@ using Timers = System.Timers;
         #region Constructors
         public AudioInputStream(){
             string TRACE_METHODNAME = "::AudioInputStream()";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             //set defaults
             this.InitializeProperties();
@@ -228,7 +227,7 @@ using Timers = System.Timers;
         /// </summary>
         public AudioInputStream(Stream stream, RtpPayloadType payloadType, int audioStartIndex){
             string TRACE_METHODNAME = "::AudioInputStream(Stream, RtpPayloadType, int)";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             //set defaults
             this.InitializeProperties();
@@ -246,7 +245,7 @@ using Timers = System.Timers;
         /// </summary>
         public virtual void Open(){
             string TRACE_METHODNAME = "::Open";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             if (this.InputStream != null){
                 this.InputStream.Seek(0, SeekOrigin.Begin);
                 this.DataReady = true;
@@ -268,7 +267,7 @@ using Timers = System.Timers;
         /// </summary>
         public virtual void Close(){
             string TRACE_METHODNAME = "::Close";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (this.Listen){
                 lock (this.listenLock){
@@ -285,7 +284,7 @@ using Timers = System.Timers;
                     this.InputStream.Close();
 					this.InputStream.Dispose();
                 } catch (Exception e){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                    Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                         className + TRACE_METHODNAME + ": " + e.ToString());
                 }
                 this.DataReady = false;
@@ -298,7 +297,7 @@ using Timers = System.Timers;
         /// </summary>
         public virtual void Reset(){
             string TRACE_METHODNAME = "::Reset";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             this.consecutiveFailures = 0;
             this.rtpFrameDurationCount = 0;
             this.RtpTimeStamp = 0;
@@ -323,7 +322,7 @@ using Timers = System.Timers;
         /// </summary>
         public virtual void Dispose(){
             string TRACE_METHODNAME = "::Dispose";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.Close();
             if (this.sampleAggregatorMaximumCalculatedEventHandler != null &&
@@ -341,7 +340,7 @@ using Timers = System.Timers;
         }
         public virtual void ReadAudioFrame(byte[] buffer, int offset){
             string TRACE_METHODNAME = "::ReadAudioFrame";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             int writeIndex = 0;
             this.ReadLength = 0;
@@ -356,7 +355,7 @@ using Timers = System.Timers;
                     //如果读取MP3失败
                     if (frame == null){
                         this.consecutiveFailures++;
-                        v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                        Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                             className + TRACE_METHODNAME + ": frame == null");
                         // Isolated bad frames are skipped quietly. More than 30 in a row abort the
                         // read with an exception. A skipped frame returns early, so it does not
@@ -397,16 +396,16 @@ using Timers = System.Timers;
                                 wi += 2;
                             }
                         } catch (InvalidOperationException e){
-                            v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                            Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                                 className + TRACE_METHODNAME + ": " + e.ToString());
                         } catch (NullReferenceException e){
-                            v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                            Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                                 className + TRACE_METHODNAME + ": " + e.ToString());
                         }
                     }//END RawData != null
                 }catch (IOException){
                     logString = "IO Exception during read";
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR, className + TRACE_METHODNAME + logString);
+                    Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR, className + TRACE_METHODNAME + logString);
                     // -1 marks a read error for the caller. Timing and outputs are not advanced.
                     this.ReadLength = -1;
                     return;
@@ -519,7 +518,7 @@ using Timers = System.Timers;
 					if (this.Position >= this.Length){
 						//remaining bytes in the frame should not be counted
 						if (this.ReadLength < this.FrameSize){
-                            v4.Debugging.TRACE_EVENT(TraceEventType.Information, 8,
+                            Debugging.TRACE_EVENT(TraceEventType.Information, 8,
 							    className + TRACE_METHODNAME + ": padding " + (this.FrameSize - this.ReadLength) + " frame bytes");
 						}
                         while (this.ReadLength < this.FrameSize){
@@ -528,7 +527,7 @@ using Timers = System.Timers;
 					}
 				}catch (IOException){
                     logString = "IO Exception during read";
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR, className + TRACE_METHODNAME + logString);
+                    Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR, className + TRACE_METHODNAME + logString);
                     this.ReadLength = -1;
                     return;
                 }
@@ -546,12 +545,12 @@ using Timers = System.Timers;
         }
         public override string ToString() {
             string TRACE_METHODNAME = "::ToString";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             return this.RtpPayload.ToString();
         }
         public override void WriteXml(XmlWriter writer){
             string TRACE_METHODNAME = "::WriteXml";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+            Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                 className + TRACE_METHODNAME + ": not implemented");
         }//END WriteXml
         #endregion Methods
@@ -564,7 +563,7 @@ using Timers = System.Timers;
         /// </summary>
         protected virtual void InitializeProperties(){
             string TRACE_METHODNAME = "::InitializeProperties";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.ReadXmlEndElementName = className;
             this.audioCompanding = CompandingType.none;
@@ -603,13 +602,13 @@ using Timers = System.Timers;
         /// </summary>
         protected virtual Mp3Frame ReadNextMp3Frame(byte[] output, int outputOffset){
             string TRACE_METHODNAME = "::readNextMp3Frame";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             throw new NotImplementedException();
         }//END readNextMp3Frame
         protected virtual void OnMaximumCalculated(object sender, CommonLibrary.MaxSampleEventArgs e){
             string TRACE_METHODNAME = "::OnMaximumCalculated";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (this.MaximumCalculated != null){
                 this.MaximumCalculated(sender, e);
@@ -617,13 +616,13 @@ using Timers = System.Timers;
         }//END OnMaximumCalculated
         protected virtual void UpdateTimeStamp(){
             string TRACE_METHODNAME = "::UpdateTimeStamp";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
                 this.RtpTimeStamp += this.RtpTimeStampDelta;
         }
         protected virtual void UpdateFrameDuration(){
             string TRACE_METHODNAME = "::UpdateFrameDuration";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.FrameDuration = (this.ReadLength*1000)/(double)this.AverageBytesPerSecond;
         }//END UpdateFrameDuration
@@ -638,7 +637,7 @@ using Timers = System.Timers;
         /// </summary>
         protected virtual void HandleRtpPayloadChanged(){
             string TRACE_METHODNAME = "::setRtpPayload";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             string logString;
             switch (this.RtpPayload){
@@ -706,7 +705,7 @@ using Timers = System.Timers;
         /// </summary>
         protected int GetCompandingBufferSize(){
             string TRACE_METHODNAME = "::GetCompandingBufferSize";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             switch (this.UnCompandedRtpPayload){
                 case RtpPayloadType.a_law:
@@ -736,7 +735,7 @@ using Timers = System.Timers;
         /// </summary>
         protected void ListenToAudio(byte[] array, int offset, int count) {
             string TRACE_METHODNAME = "::ListenToAudio";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (!this.Listen){
                 return;
@@ -753,7 +752,7 @@ using Timers = System.Timers;
         /// </summary>
         protected void RecordAudio(byte[] array, int offset, int count){
             string TRACE_METHODNAME = "::RecordAudio";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (!this.Record){
                 return;
@@ -769,26 +768,26 @@ using Timers = System.Timers;
         #region JSON Overrides
         protected override void ParseXml(XmlReader reader){
             string TRACE_METHODNAME = "::ParseXml";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             string logString = string.Empty;
             string nodeName = reader.Name;
-            v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+            Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                     className + TRACE_METHODNAME + ": " + reader.Name + ": " + base.GetXmlText(reader));
         }
 
         protected override void ToHashtable(Hashtable hashtable){
             string TRACE_METHODNAME = "::ToHashtable";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
         }
         protected override void FromHashtable(DictionaryEntry entry){
             string TRACE_METHODNAME = "::FromHashtable";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             string key = (string)entry.Key;
             string stringValue = key;
-            v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+            Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                 className + TRACE_METHODNAME);
         }
         #endregion JSON Overrides
@@ -801,7 +800,7 @@ using Timers = System.Timers;
         /// </summary>
         private void setRtpPayload(RtpPayloadType value){
             string TRACE_METHODNAME = "::setRtpPayload";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.rtpPayload = value;
             this.HandleRtpPayloadChanged();
@@ -831,7 +830,7 @@ using Timers = System.Timers;
         #region RtpFrameDuration
         private void setRtpFrameDuration(double value){
             string TRACE_METHODNAME = "::setRtpFrameDuration";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             // The cap is the duration of a 1200-byte frame at the current byte rate. At 8000 B/s
             // that is 150 ms, and at 192000 B/s it is 6.25 ms. The same expression also stores the
@@ -839,7 +838,7 @@ using Timers = System.Timers;
             double maxDuration = this.rtpFrameDuration = 1200000.0/this.AverageBytesPerSecond;//最大帧大小(1200)与字节率决定
             if (value > maxDuration){
                 value = maxDuration;
-                v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                     className + TRACE_METHODNAME + ": value > maxDuration");
             }
             this.rtpFrameDuration = value;
@@ -847,18 +846,18 @@ using Timers = System.Timers;
             // against the frame size and any mismatch is logged. Reset clears the counter so the
             // check runs again.
             if (this.rtpFrameDurationCount < 2){
-                v4.Debugging.TRACE_EVENT(TraceEventType.Critical, 16, className +
+                Debugging.TRACE_EVENT(TraceEventType.Critical, 16, className +
                     TRACE_METHODNAME + ": rtpFrameDuration: " + this.rtpFrameDuration);
                 // Example: 100 ms at 8000 B/s gives 800.0, which matches an 800-byte frame.
                 double size = (this.rtpFrameDuration*this.AverageBytesPerSecond)/1000.0;
                 if (this.rtpFrameSize != (int)(size + 0.5)){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Critical, 16,
+                    Debugging.TRACE_EVENT(TraceEventType.Critical, 16,
                         className + TRACE_METHODNAME + ": size: " + size);
                 }//END calculated wrong
                 int size2 =
                     (int)((this.rtpFrameDuration*this.AverageBytesPerSecond) + 1)/1000;
                 if (this.rtpFrameSize != size2){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Critical, 16,
+                    Debugging.TRACE_EVENT(TraceEventType.Critical, 16,
                         className + TRACE_METHODNAME + ": s: " + size2);
                 }//END calculated wrong
             }//END debug
@@ -868,13 +867,13 @@ using Timers = System.Timers;
         #region RtpFrameSize
         private void setRtpFrameSize(int value){
             string TRACE_METHODNAME = "::setRtpFrameSize";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             // Frame size is clamped to the output stream's maximum, and duration is recomputed
             // from the clamped size so the two stay consistent.
             if (value > AudioOutputStream.MAX_PCM_FRAME_SIZE){
                 value = AudioOutputStream.MAX_PCM_FRAME_SIZE;
-                v4.Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
+                Debugging.TRACE_EVENT(TraceEventType.Warning, Debugging.TC_EXCEPTION,
                     className + TRACE_METHODNAME + ": value > AudioOutputStream.MAX_PCM_FRAME_SIZE");
             }
             this.rtpFrameSize = value;
@@ -937,7 +936,7 @@ using Timers = System.Timers;
         #region Listen
         private void setListen(bool value) {
             string TRACE_METHODNAME = "::setListen";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             lock (this.listenLock){
                 this.listen = value;
                 if (this.listen){
@@ -956,7 +955,7 @@ using Timers = System.Timers;
         /// </summary>
         private void startListening() {
             string TRACE_METHODNAME = "::startListening";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             //make sure we are not already playing
             this.stopListening();
             //create our wave format
@@ -1025,7 +1024,7 @@ using Timers = System.Timers;
         /// </summary>
         private void startWaveOut(WaveFormat waveFormat, int bufferDuration = DEFAULT_WAVE_OUT_BUFFER_DURATION_MINIMUM){
             string TRACE_METHODNAME = "::startWaveOut";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             //make sure we are not already playing
             if (this.bufferedWaveProvider != null ||
                 this.waveOutDevice != null){
@@ -1045,7 +1044,7 @@ using Timers = System.Timers;
             //create our audio output device
             this.waveOutDevice = new NAudio.Wave.WaveOut();
             if (this.waveOutDevice == null){
-                v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR, "waveOutDevice == null");
+                Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR, "waveOutDevice == null");
                 return;
             }
             this.waveOutDevice.DesiredLatency = DEFAULT_WAVE_OUT_DESIRED_LATENCY;
@@ -1053,13 +1052,13 @@ using Timers = System.Timers;
             this.eventHandlerWaveOutPlaybackStopped =
                 new EventHandler<StoppedEventArgs>(waveOutDevice_PlaybackStopped);
             this.waveOutDevice.PlaybackStopped += this.eventHandlerWaveOutPlaybackStopped;
-            v4.Debugging.TRACE_EVENT(TraceEventType.Critical, 8, "wave out init: " + waveFormat.ToString());
+            Debugging.TRACE_EVENT(TraceEventType.Critical, 8, "wave out init: " + waveFormat.ToString());
             this.waveOutDevice.Play();
-            v4.Debugging.TRACE_EVENT(TraceEventType.Start, Debugging.TC_START, "wave out playing");
+            Debugging.TRACE_EVENT(TraceEventType.Start, Debugging.TC_START, "wave out playing");
         }//EBD startWaveOut
         private void stopListening() {
             string TRACE_METHODNAME = "::stopListening";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             // The Stopped handler is detached before Stop, so stopping does not raise it into this
             // instance.
             if (this.waveOutDevice == null){
@@ -1071,12 +1070,12 @@ using Timers = System.Timers;
             this.eventHandlerWaveOutPlaybackStopped = null;
 
             this.waveOutDevice.Stop();
-            v4.Debugging.TRACE_EVENT(TraceEventType.Stop, Debugging.TC_STOP,
+            Debugging.TRACE_EVENT(TraceEventType.Stop, Debugging.TC_STOP,
                 "wave out close");
             try{
             this.waveOutDevice.Dispose();
             } catch (Exception e){
-                v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
+                Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
                     className + TRACE_METHODNAME + ": " + e.Message);
             }//END catch
             this.waveOutDevice = null;
@@ -1084,7 +1083,7 @@ using Timers = System.Timers;
         }//END stopListening
         private void waveOutDevice_PlaybackStopped(object sender, StoppedEventArgs e) {
             string TRACE_METHODNAME = "::waveOutDevice_PlaybackStopped";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
         }//END waveOutDevice_PlaybackStopped
         /// <summary>
         /// The buffer is reallocated only when the required length changes, so a steady frame size
@@ -1092,11 +1091,11 @@ using Timers = System.Timers;
         /// </summary>
         private void createListenBuffer(int length) {
             string TRACE_METHODNAME = "::createListenBuffer";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             if (this.listenBuffer == null ||
                 listenBuffer.Length != length){
                 this.listenBuffer = new byte[length];
-                v4.Debugging.TRACE_EVENT(TraceEventType.Critical, 8,
+                Debugging.TRACE_EVENT(TraceEventType.Critical, 8,
                     className + TRACE_METHODNAME + ": created new listenBuffer: " + length);
             }
         }//END createListenBuffer
@@ -1104,7 +1103,7 @@ using Timers = System.Timers;
         #region Record
         private void setRecord(bool value){
             string TRACE_METHODNAME = "::setRecord";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.record = value;
             if (this.record){
@@ -1121,7 +1120,7 @@ using Timers = System.Timers;
         /// </summary>
         private void startRecording(){
             string TRACE_METHODNAME = "::startRecording";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (this.recordStream != null){
                 return;
@@ -1136,22 +1135,22 @@ using Timers = System.Timers;
                 try{
                     File.Delete(filepath);
                 } catch (Exception e){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
+                    Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
                         className + TRACE_METHODNAME + ": " + e.ToString());
                 }
             }
             this.recordStream = File.Create(filepath);
-            v4.Debugging.TRACE_EVENT(TraceEventType.Start, Debugging.TC_START,
+            Debugging.TRACE_EVENT(TraceEventType.Start, Debugging.TC_START,
                 "Recording audio file open: " + this.recordStream.Name);
         }//END startRecording
         private void stopRecording(){
             string TRACE_METHODNAME = "::stopRecording";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (this.recordStream == null){
                 return;
             }
-            v4.Debugging.TRACE_EVENT(TraceEventType.Stop, Debugging.TC_STOP,
+            Debugging.TRACE_EVENT(TraceEventType.Stop, Debugging.TC_STOP,
                 "Recording audio file close: " + this.recordStream.Name);
             this.recordStream.Flush();
             this.recordStream.Close();
@@ -1164,7 +1163,7 @@ using Timers = System.Timers;
         /// </summary>
         private void setRecordPath(string value){
             string TRACE_METHODNAME = "::setRecordPath";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             var active = this.Record;
             this.Record = false;
@@ -1179,7 +1178,7 @@ using Timers = System.Timers;
         /// </summary>
         private void setAudioCompanding(CompandingType value){
             string TRACE_METHODNAME = "::setAudioCompanding";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (this.StreamIsOpen){
                 throw new InvalidOperationException(className + TRACE_METHODNAME + ": stream is open");
@@ -1201,7 +1200,7 @@ using Timers = System.Timers;
         /// </summary>
         private void compandInputStream(byte[] buffer, int offset) {
             string TRACE_METHODNAME = "::compand";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             if (this.AudioCompanding == CompandingType.none ||
                 this.RtpPayload == RtpPayloadType.MPEG){
@@ -1250,7 +1249,7 @@ using Timers = System.Timers;
                 this.UpdateTimeStamp(); //更新时间戳
                 this.RecordAudio(buffer, offset, this.ReadLength);
             }catch (IOException e){
-                v4.Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
+                Debugging.TRACE_EVENT(TraceEventType.Error, Debugging.TC_RECEIVE_ERROR,
                     className + TRACE_METHODNAME + ": " + e.ToString());
                 this.ReadLength = -1;
             }
@@ -1263,7 +1262,7 @@ using Timers = System.Timers;
         /// </summary>
         private void compandLaw(byte[] buffer, int offset, int mod){
             string TRACE_METHODNAME = "::compandLaw";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.ReadLength = 0;
             var bytes = new byte[this.GetCompandingBufferSize()];
@@ -1304,7 +1303,7 @@ using Timers = System.Timers;
             if (this.Position >= this.Length){
                 //remaining bytes in the frame should not be counted
                 if (this.ReadLength < this.FrameSize){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Information, 8,
+                    Debugging.TRACE_EVENT(TraceEventType.Information, 8,
                         className + TRACE_METHODNAME + ": padding " + (this.FrameSize - this.ReadLength) + " frame bytes");
                     while (this.ReadLength < this.FrameSize){
                         this.compandBuffer[this.ReadLength++] = 0x00;
@@ -1322,7 +1321,7 @@ using Timers = System.Timers;
         /// </summary>
         private void compandPcm(byte[] buffer, int offset, int mod){
             string TRACE_METHODNAME = "::compandPcm";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START,
                 className + TRACE_METHODNAME);
             this.ReadLength = 0;
             // Sized for one full pass of raw input. For example, 8 kHz mono reads 800 samples,
@@ -1376,7 +1375,7 @@ using Timers = System.Timers;
             if (this.Position >= this.Length){
                 //remaining bytes in the frame should not be counted
                 if (this.ReadLength < this.FrameSize){
-                    v4.Debugging.TRACE_EVENT(TraceEventType.Information, 8,
+                    Debugging.TRACE_EVENT(TraceEventType.Information, 8,
                         className + TRACE_METHODNAME + ": padding " + (this.FrameSize - this.ReadLength) +
                         " frame bytes");
                     while (this.ReadLength < this.FrameSize){
@@ -1394,7 +1393,7 @@ using Timers = System.Timers;
         /// </summary>
         private byte linear2ulaw(int pcm_val){
             string TRACE_METHODNAME = "::linear2ulaw";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             byte mask;
             if (pcm_val < 0){
                 pcm_val = 132 - pcm_val;
@@ -1416,7 +1415,7 @@ using Timers = System.Timers;
         /// </summary>
         private byte search(int val){
             string TRACE_METHODNAME = "::search";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             for (byte ix = 0; ix < seg_end.Length; ix++){
                 if (val <= seg_end[(int)ix]){
                     return ix;}}
@@ -1429,7 +1428,7 @@ using Timers = System.Timers;
         /// </summary>
         private byte linear2alaw(short pcm_val){
             string TRACE_METHODNAME = "::linear2alaw";
-            v4.Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             byte mask;
             if (pcm_val >= 0){
                 mask = unchecked((byte)(0xd5));
