@@ -536,7 +536,7 @@ namespace NAudio.Telvotec.AudioIo
                 // The timestamp runs on a 90 kHz clock, so the step is sampleCount * 90000 /
                 // sampleRate. For 1152 samples at 44100 Hz stereo: 103,680,000 / 44100 = 2351.02,
                 // plus 22050 / 44100 = 0.5, which truncates to 2351.
-                double tmp = sampleCount * 90000L;
+                double mediaSampleCount = sampleCount * 90000L;
                 int numberOfChannels = 2;
                 if (channelMode == ChannelMode.Mono)
                 {
@@ -544,13 +544,13 @@ namespace NAudio.Telvotec.AudioIo
                 }
                 // Adding half the sample rate before truncation rounds to the nearest tick, in
                 // mono as in stereo.
-                double tmp2 = (tmp + (double)sampleRate / 2) / sampleRate;
+                double timeStampDelta = (mediaSampleCount + (double)sampleRate / 2) / sampleRate;
 
                 // The delta is stored and logged only when it changes, so the log shows rate or
                 // mode changes and not every frame.
-                if (RtpTimeStampDelta != (uint)tmp2)
+                if (RtpTimeStampDelta != (uint)timeStampDelta)
                 {
-                    RtpTimeStampDelta = (uint)tmp2;
+                    RtpTimeStampDelta = (uint)timeStampDelta;
                     Debugging.TRACE_EVENT(TraceEventType.Information, LogFilter.EventHandling, className + methodName + ": RtpTimeStampDelta: " + RtpTimeStampDelta.ToString() + " sampleRate: " + sampleRate.ToString() + " numberOfChannels: " + numberOfChannels.ToString());
                 }
                 // The MPEG timestamp grows by one delta per frame. It depends on the current

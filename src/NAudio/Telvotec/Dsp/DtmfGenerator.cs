@@ -25,7 +25,7 @@ namespace NAudio.Telvotec.Dsp
         /// Key values above this are not looked up in the frequency table. They play as off-time
         /// silence instead.
         /// </summary>
-        private const int DEFAULT_TIMER_INTERVAL = 15;
+        private const int LAST_TONE_KEY = (int)DtmfKeys.D;
 
         private AudioOutputDeviceManager audioOutputDeviceManager;
         private Stopwatch stopwatch;
@@ -500,7 +500,7 @@ namespace NAudio.Telvotec.Dsp
                 return;
             }
 
-            if ((int)key > DEFAULT_TIMER_INTERVAL)
+            if ((int)key > LAST_TONE_KEY)
             {   //silence timer
                 addSilence();
                 return;

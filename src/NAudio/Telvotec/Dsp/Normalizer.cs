@@ -859,9 +859,9 @@ namespace NAudio.Telvotec.Dsp
             initializeAudioFileReader(inputFile);
             // Each channel gets its own filter instance because a biquad keeps sample history, and
             // sharing one would mix the channels.
-            NAudio.Dsp.BiQuadFilter lowPassFilterLeft = NAudio.Dsp.BiQuadFilter.HighPassFilter(audioFileReader.WaveFormat.SampleRate,
+            NAudio.Dsp.BiQuadFilter highPassFilterLeft = NAudio.Dsp.BiQuadFilter.HighPassFilter(audioFileReader.WaveFormat.SampleRate,
                 HighPassFilterCutoffFrequency, HighPassFilterQ);
-            NAudio.Dsp.BiQuadFilter lowPassFilterRight = NAudio.Dsp.BiQuadFilter.HighPassFilter(audioFileReader.WaveFormat.SampleRate,
+            NAudio.Dsp.BiQuadFilter highPassFilterRight = NAudio.Dsp.BiQuadFilter.HighPassFilter(audioFileReader.WaveFormat.SampleRate,
                 HighPassFilterCutoffFrequency, HighPassFilterQ);
 
             initializeWaveFileWriter(highPassFilteredFile, inputFileWaveFormat);
@@ -875,7 +875,7 @@ namespace NAudio.Telvotec.Dsp
                     // Even positions go through the left filter and, for stereo, odd positions
                     // through the right one, so each channel keeps its own biquad state.
                     float sample = (float)sampleBuffer[i];
-                    sample = (float)lowPassFilterLeft.Transform(sample);
+                    sample = (float)highPassFilterLeft.Transform(sample);
                     waveFileWriter.WriteSample(sample);
                     i += audioFileReader.WaveFormat.Channels;
 
@@ -889,7 +889,7 @@ namespace NAudio.Telvotec.Dsp
                             break;
                         }
                         sample = (float)sampleBuffer[i];
-                        sample = (float)lowPassFilterRight.Transform(sample);
+                        sample = (float)highPassFilterRight.Transform(sample);
                         waveFileWriter.WriteSample(sample);
                         i++;
                     }
@@ -1318,9 +1318,8 @@ namespace NAudio.Telvotec.Dsp
                 rmsLeft = Math.Sqrt(rmsLeft);
                 powerLeft = rmsLeft * rmsLeft;
                 // 10 * log10(mean power) gives the window level in dB, compared with NoiseFloor,
-                // e.g. -30 dB. DEFAULT_COMPRESSOR_RELEASE_TIME is used only for its value of 10
-                // here.
-                rmsPowerLeft = DEFAULT_COMPRESSOR_RELEASE_TIME * Math.Log10(powerLeft);
+                // e.g. -30 dB.
+                rmsPowerLeft = 10 * Math.Log10(powerLeft);
                 if (rmsPowerLeft > NoiseFloor)
                 {
                     leftChannelEnded = false;
@@ -1354,7 +1353,7 @@ namespace NAudio.Telvotec.Dsp
                 rmsRight /= (i / 2);			// for mono, (i / 1)
                 rmsRight = Math.Sqrt(rmsRight);
                 powerRight = rmsRight * rmsRight;
-                rmsPowerRight = DEFAULT_COMPRESSOR_RELEASE_TIME * Math.Log10(powerRight);
+                rmsPowerRight = 10 * Math.Log10(powerRight);
                 if (rmsPowerRight > NoiseFloor)
                 {
                     rightChannelEnded = false;
@@ -1445,7 +1444,7 @@ namespace NAudio.Telvotec.Dsp
             rmsLeft /= (i / audioFileReader.WaveFormat.Channels);			// for mono, (i / 1)
             rmsLeft = Math.Sqrt(rmsLeft);
             rmsPowerLeft = rmsLeft * rmsLeft;
-            rmsPowerLeft = DEFAULT_COMPRESSOR_RELEASE_TIME * Math.Log10(rmsPowerLeft);
+            rmsPowerLeft = 10 * Math.Log10(rmsPowerLeft);
             Debugging.TRACE_EVENT(TraceEventType.Information, (int)TraceEventType.Information, className + procName +
                 ": Normalized audio: channel 1: rms voltage = " + rmsLeft.ToString("F06") + " V, rms power = " +
                 rmsPowerLeft.ToString("F06") + " dB");
@@ -1454,7 +1453,7 @@ namespace NAudio.Telvotec.Dsp
                 rmsRight /= (i / audioFileReader.WaveFormat.Channels);			// for mono, (i / 1)
                 rmsRight = Math.Sqrt(rmsRight);
                 rmsPowerRight = rmsRight * rmsRight;
-                rmsPowerRight = DEFAULT_COMPRESSOR_RELEASE_TIME * Math.Log10(rmsPowerRight);
+                rmsPowerRight = 10 * Math.Log10(rmsPowerRight);
                 Debugging.TRACE_EVENT(TraceEventType.Information, (int)TraceEventType.Information, className + procName +
                     ": Normalized audio: channel 2: rms voltage = " + rmsRight.ToString("F06") + " V, rms power = " +
                     rmsPowerRight.ToString("F06") + " dB");
@@ -1535,7 +1534,7 @@ namespace NAudio.Telvotec.Dsp
             // Fade lengths in interleaved samples. Example: 24000 Hz * 1 channel * 30 ms / 1000 =
             // 720 samples. Multiplying before dividing keeps 44100 Hz exact (1323 per channel).
             int fadeInSampleCount = audioFileReader.WaveFormat.SampleRate * audioFileReader.WaveFormat.Channels * FadeIn / 1000;
-            int fadeInSampleCounter = audioFileReader.WaveFormat.SampleRate * audioFileReader.WaveFormat.Channels * FadeOut / 1000;
+            int fadeOutSampleCount = audioFileReader.WaveFormat.SampleRate * audioFileReader.WaveFormat.Channels * FadeOut / 1000;
 
             audioFileReader.Seek(0, SeekOrigin.Begin);
             
@@ -1605,9 +1604,9 @@ namespace NAudio.Telvotec.Dsp
                 fadeInSampleStop -= audioFileReader.WaveFormat.Channels;
             }
 
-            // The fade-out starts fadeInSampleCounter samples before that last loud sample; the
+            // The fade-out starts fadeOutSampleCount samples before that last loud sample; the
             // samples in between are copied as they are.
-            int fadeOutSampleStop = fadeInSampleStop - fadeInSampleCounter;
+            int fadeOutSampleStop = fadeInSampleStop - fadeOutSampleCount;
             while (!worker.CancellationPending && i < fadeOutSampleStop)
             {
                 waveFileWriter.WriteSample(sampleBuffer[i]);
@@ -1630,7 +1629,7 @@ namespace NAudio.Telvotec.Dsp
             {
                 // The gain ramps down linearly from 1 toward 0; samples after the fade are written
                 // unchanged by the next loop.
-                float multiplier = (float)(1.00f - ((float)j / fadeInSampleCounter));
+                float multiplier = (float)(1.00f - ((float)j / fadeOutSampleCount));
                 float sample = (float)(sampleBuffer[i] * multiplier);
                 waveFileWriter.WriteSample(sample);
                 i += audioFileReader.WaveFormat.Channels;
@@ -1753,20 +1752,20 @@ namespace NAudio.Telvotec.Dsp
 
         /// <summary>
         /// Deletes a file. If it is locked, the user is asked to retry or cancel; Cancel or any
-        /// other error rethrows. The retry flag is inverted: false means try again.
+        /// other error rethrows.
         /// </summary>
         private void deleteFile(string filePath)
         {
             string procName = "::deleteFile";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)TraceEventType.Verbose, className + procName);
 
-            bool retry = true;
+            bool done = true;
             do
             {
                 try
                 {
                     File.Delete(filePath);
-                    retry = true;
+                    done = true;
                 }
                 catch (UnauthorizedAccessException ex)
                 {
@@ -1779,7 +1778,7 @@ namespace NAudio.Telvotec.Dsp
                     DialogResult dialogResult = MessageBox.Show(message, title, buttons, icon);
                     if (dialogResult == DialogResult.Retry)
                     {
-                        retry = false;
+                        done = false;
                     }
                     else
                     {
@@ -1799,7 +1798,7 @@ namespace NAudio.Telvotec.Dsp
                     DialogResult dialogResult = MessageBox.Show(message, title, buttons, icon);
                     if (dialogResult == DialogResult.Retry)
                     {
-                        retry = false;
+                        done = false;
                     }
                     else
                     {
@@ -1819,7 +1818,7 @@ namespace NAudio.Telvotec.Dsp
                         ": " + message);
                     throw ex;
                 }
-            } while (!retry);
+            } while (!done);
         }
 
         private string mp3ToWav(BackgroundWorker worker, string inputFile, string outputFile)
