@@ -236,11 +236,7 @@ namespace NAudio
             }
         }
 
-        /// <summary>
-        /// This name must match XML_SettingMicrophoneDeviceChangeMonitorRate, which WriteXml and
-        /// ParseXml use.
-        /// </summary>
-        [XmlElement("MicDeviceChangeMonitorRate", IsNullable = false)]
+        [XmlElement(XML_SettingMicrophoneDeviceChangeMonitorRate, IsNullable = false)]
         public double SettingMicrophoneDeviceChangeMonitorRate
         {
             get { return (settingMicrophoneDeviceChangeMonitorRate); }
@@ -315,11 +311,7 @@ namespace NAudio
             }
         }
 
-        /// <summary>
-        /// This name must match XML_SettingAudioOutputDeviceChangeMonitorRate, which WriteXml and
-        /// ParseXml use.
-        /// </summary>
-        [XmlElement("AudOutDeviceChangeMonitorRate", IsNullable = false)]
+        [XmlElement(XML_SettingAudioOutputDeviceChangeMonitorRate, IsNullable = false)]
         public double SettingAudioOutputDeviceChangeMonitorRate
         {
             get { return (settingAudioOutputDeviceChangeMonitorRate); }
@@ -845,9 +837,6 @@ namespace NAudio
             WriteString(writer, XML_SettingVoiceVolume, SettingVoiceVolume);
             WriteString(writer, XML_SettingVoiceEncodingFormat, SettingVoiceEncodingFormat.ToString());
             WriteString(writer, XML_SettingMicrophoneBufferMilliseconds, SettingMicrophoneBufferMilliseconds.ToString());
-            // This constant has the same text as the literal in the XmlElement attribute of
-            // SettingMicrophoneDeviceChangeMonitorRate. Both must stay equal, or XmlSerializer and
-            // WriteXml would use different element names.
             WriteString(writer, XML_SettingMicrophoneDeviceChangeMonitorRate, SettingMicrophoneDeviceChangeMonitorRate.ToString());
             WriteString(writer, XML_SettingAudioOutputSelected, SettingAudioOutputSelected);
             WriteString(writer, XML_SettingAudioOutputLevel, SettingAudioOutputLevel.ToString());

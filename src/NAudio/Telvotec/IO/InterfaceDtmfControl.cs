@@ -52,7 +52,7 @@ namespace NAudio.Telvotec.IO
 		/// This is the length of time (in milliseconds) to wait before
 		/// the device interface times-out the device's response.
 		/// </summary>
-		[System.Xml.Serialization.XmlElement("Timeout", IsNullable = false)]
+		[System.Xml.Serialization.XmlElement(XML_ResponseTimeoutTimerInterval, IsNullable = false)]
 		public double ResponseTimeoutTimerInterval
 		{
             get { return responseTimeoutTimerInterval; }
@@ -72,7 +72,7 @@ namespace NAudio.Telvotec.IO
 		/// This is the maximum number of time the port should retry to transmit 
 		/// a command to the device.
 		/// </summary>
-		[System.Xml.Serialization.XmlElement("Retries", IsNullable = false)]
+		[System.Xml.Serialization.XmlElement(XML_ResponseTimeoutRetries, IsNullable = false)]
 		public int ResponseTimeoutRetries
 		{
             get { return responseTimeoutRetries; }
@@ -1183,7 +1183,7 @@ namespace NAudio.Telvotec.IO
 						this.removeMessageFromTransmitQueue(command);
 
 						// don't completely hog-tie the processor.
-						System.Threading.Thread.Sleep(2);
+						System.Threading.Thread.Sleep(DELAY_BETWEEN_TRANSMITS);
 						this.sendNextMessage();
 						return;
 					}
