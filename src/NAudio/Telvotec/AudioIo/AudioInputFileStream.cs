@@ -529,10 +529,6 @@ namespace NAudio.Telvotec.AudioIo
                 int sampleRate = Mp3FileInfo.SampleRate;
                 ChannelMode channelMode = Mp3FileInfo.ChannelMode;
 
-                sampleCount = Mp3FileInfo.SampleCount;
-                sampleRate = Mp3FileInfo.SampleRate;
-                channelMode = Mp3FileInfo.ChannelMode;
-
                 // The timestamp runs on a 90 kHz clock, so the step is sampleCount * 90000 /
                 // sampleRate. For 1152 samples at 44100 Hz stereo: 103,680,000 / 44100 = 2351.02,
                 // plus 22050 / 44100 = 0.5, which truncates to 2351.

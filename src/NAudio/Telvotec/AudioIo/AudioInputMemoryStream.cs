@@ -147,8 +147,6 @@ namespace NAudio.Telvotec.AudioIo
 
             this.UnCompandedRtpPayload = payloadType;
             this.RtpPayload = payloadType;
-
-            this.RtpPayload = payloadType;
             // Duration in milliseconds comes from bytes per frame and bytes per second. Example:
             // 800 * 1000 / 8000 = 100.
             if (this.RtpPayload != RtpPayloadType.MPEG)
@@ -298,23 +296,16 @@ namespace NAudio.Telvotec.AudioIo
 
             int sampleCount,
                 sampleRate;
-            ChannelMode channelMode;
             // Calculate the RTP timestamp from the frame's sample count
             // and sample rate, scaled to the 90 kHz RTP clock.
             sampleCount = this.Mp3FileInfo.SampleCount;
             sampleRate = this.Mp3FileInfo.SampleRate;
-            channelMode = this.Mp3FileInfo.ChannelMode;
-
-            sampleCount = this.Mp3FileInfo.SampleCount;
-            sampleRate = this.Mp3FileInfo.SampleRate;
-            channelMode = this.Mp3FileInfo.ChannelMode;
 
             // Adding half the sample rate before dividing rounds to the nearest tick.
             double mediaSampleCount = sampleCount * (double)90000;
-            int divisor = 2;
 
             this.RtpTimeStamp += (uint)(
-                (mediaSampleCount + sampleRate / (double)divisor) / sampleRate);
+                (mediaSampleCount + sampleRate / 2.0) / sampleRate);
         } /* End of UpdateTimeStamp */
 
 
@@ -345,8 +336,6 @@ namespace NAudio.Telvotec.AudioIo
             base.InitializeProperties();
             this.Mp3FileInfo = null;
             this.Repeat = true;
-
-            this.Mp3FileInfo = null;
         } /* End of InitializeProperties */
 
         /// <summary>

@@ -327,25 +327,18 @@ namespace NAudio.Telvotec.AudioIo
 
             int sampleCount,
                 sampleRate;
-            ChannelMode channelMode;
             // Calculate the RTP timestamp from the frame's sample count
             // and sample rate, scaled to the 90 kHz RTP clock.
             sampleCount = this.Mp3FileInfo.SampleCount;
             sampleRate = this.Mp3FileInfo.SampleRate;
-            channelMode = this.Mp3FileInfo.ChannelMode;
 
-            sampleCount = this.Mp3FileInfo.SampleCount;
-            sampleRate = this.Mp3FileInfo.SampleRate;
-            channelMode = this.Mp3FileInfo.ChannelMode;
-
-            // The sample count is scaled to the 90 kHz RTP clock. Adding sampleRate/divisor before
+            // The sample count is scaled to the 90 kHz RTP clock. Adding sampleRate/2 before
             // dividing rounds the result, in mono as in stereo. Example: 1152 samples at 44100 Hz
             // gives (103680000 + 22050) / 44100 = 2351.5, truncated to 2351.
             double mediaSampleCount = sampleCount * (double)90000;
-            int divisor = 2;
 
             this.RtpTimeStamp += (uint)(
-                (mediaSampleCount + sampleRate / (double)divisor) / sampleRate);
+                (mediaSampleCount + sampleRate / 2.0) / sampleRate);
         } /* End of UpdateTimeStamp */
 
 

@@ -384,7 +384,7 @@ using Timers = System.Timers;
                                 this.startWaveOut(this.decompressor.OutputFormat, DEFAULT_WAVE_OUT_BUFFER_DURATION_MINIMUM);
                             }
 
-                            var wi = new int();
+                            int wi = 0;
                             writeIndex = this.decompressor.DecompressFrame(frame, this.listenBuffer, 0);
                             // Each byte pair is combined high byte first and divided by 32768,
                             // giving a range of -1 to +1. For example, 0x40,0x00 gives 0.5.
@@ -723,7 +723,7 @@ using Timers = System.Timers;
                 case RtpPayloadType.PCM16bitBigEndianMono24kHz:
                     return 200*12*2;
                 case RtpPayloadType.PCM16bitBigEndianStereo48kHz:
-                    return (int)(100*48*4);
+                    return 100*48*4;
                 case RtpPayloadType.MPEG:
                     return 1;
             }//END switch
@@ -1400,7 +1400,7 @@ using Timers = System.Timers;
                 mask = 0x7F;
             } else{
                 pcm_val += 132;
-                mask = unchecked ((byte)(0xff));
+                mask = 0xff;
             }
             byte seg = search(pcm_val);
             if (seg >= 8){ /* out of range */
@@ -1417,7 +1417,7 @@ using Timers = System.Timers;
             string TRACE_METHODNAME = "::search";
             Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             for (byte ix = 0; ix < seg_end.Length; ix++){
-                if (val <= seg_end[(int)ix]){
+                if (val <= seg_end[ix]){
                     return ix;}}
             return 8;}
         private static short[] seg_end = new short[8] { 0xFF, 0x1FF, 0x3FF, 0x7FF, 0xFFF, 0x1FFF, 0x3FFF, 0x7FFF };
@@ -1431,9 +1431,9 @@ using Timers = System.Timers;
             Debugging.TRACE_EVENT(TraceEventType.Verbose, Debugging.TC_FUNCTION_START, className + TRACE_METHODNAME);
             byte mask;
             if (pcm_val >= 0){
-                mask = unchecked((byte)(0xd5));
+                mask = 0xd5;
             } else{
-                mask = (0x55);
+                mask = 0x55;
                 pcm_val = (short)(-pcm_val - 8);
             }
             byte seg = search(pcm_val);

@@ -109,7 +109,7 @@ namespace NAudio.Telvotec.Dsp
                 // Values under 40 ms throw. Changes made while playing are ignored without an
                 // error.
                 if (value < 40)
-                    throw new ArgumentOutOfRangeException("value must be greater than " + (40).ToString() + " msec");
+                    throw new ArgumentOutOfRangeException("value must be greater than 40 msec");
                 if (IsActive)
                     return;
                 base.OffTime = value;
@@ -130,7 +130,7 @@ namespace NAudio.Telvotec.Dsp
 
                 // Same rule as OffTime: under 40 ms throws, and changes while active are dropped.
                 if (value < 40)
-                    throw new ArgumentOutOfRangeException("value must be greater than " + (40).ToString() + " msec");
+                    throw new ArgumentOutOfRangeException("value must be greater than 40 msec");
 
                 if (IsActive)
                     return;
@@ -372,20 +372,20 @@ namespace NAudio.Telvotec.Dsp
             switch (SampleRate)
             {
                 case SampleRatesSupportedType.eightK:
-                    onSampleCount = OnTime * (int)16000 / 2000;
-                    offSampleCount = OffTime * (int)16000 / 2000;
+                    onSampleCount = OnTime * 16000 / 2000;
+                    offSampleCount = OffTime * 16000 / 2000;
                     break;
                 case SampleRatesSupportedType.twentyfourK:
-                    onSampleCount = OnTime * (int)48000 / 2000;
-                    offSampleCount = OffTime * (int)48000 / 2000;
+                    onSampleCount = OnTime * 48000 / 2000;
+                    offSampleCount = OffTime * 48000 / 2000;
                     break;
                 case SampleRatesSupportedType.fortyfourK:
-                    onSampleCount = OnTime * (int)176400 / 4000 * 2;
-                    offSampleCount = OffTime * (int)176400 / 4000 * 2;
+                    onSampleCount = OnTime * 176400 / 4000 * 2;
+                    offSampleCount = OffTime * 176400 / 4000 * 2;
                     break;
                 case SampleRatesSupportedType.fortyeightK:
-                    onSampleCount = OnTime * (int)192000 / 4000 * 2;
-                    offSampleCount = OffTime * (int)192000 / 4000 * 2;
+                    onSampleCount = OnTime * 192000 / 4000 * 2;
+                    offSampleCount = OffTime * 192000 / 4000 * 2;
                     break;
                 default:
                     throw new NotSupportedException(className + methodName);

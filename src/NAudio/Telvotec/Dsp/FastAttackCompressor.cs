@@ -59,9 +59,8 @@ namespace NAudio.Telvotec.Dsp
             {
                 threshold = value;
 
-                float th = threshold;
                 // -16 dB gives a linear threshold of about 0.158.
-                cthreshv = (float)Math.Exp(th * db2log);
+                cthreshv = (float)Math.Exp(threshold * db2log);
             }
         }
 

@@ -874,8 +874,8 @@ namespace NAudio.Telvotec.Dsp
                 {
                     // Even positions go through the left filter and, for stereo, odd positions
                     // through the right one, so each channel keeps its own biquad state.
-                    float sample = (float)sampleBuffer[i];
-                    sample = (float)highPassFilterLeft.Transform(sample);
+                    float sample = sampleBuffer[i];
+                    sample = highPassFilterLeft.Transform(sample);
                     waveFileWriter.WriteSample(sample);
                     i += audioFileReader.WaveFormat.Channels;
 
@@ -888,8 +888,8 @@ namespace NAudio.Telvotec.Dsp
                         {
                             break;
                         }
-                        sample = (float)sampleBuffer[i];
-                        sample = (float)highPassFilterRight.Transform(sample);
+                        sample = sampleBuffer[i];
+                        sample = highPassFilterRight.Transform(sample);
                         waveFileWriter.WriteSample(sample);
                         i++;
                     }
@@ -970,8 +970,8 @@ namespace NAudio.Telvotec.Dsp
                 int i = 0;
                 while (i < readCount)
                 {
-                    float sample = (float)sampleBuffer[i];
-                    sample = (float)lowPassFilterLeft.Transform(sample);
+                    float sample = sampleBuffer[i];
+                    sample = lowPassFilterLeft.Transform(sample);
                     // A write failure closes and deletes the partial output, then rethrows as
                     // ApplicationException so DoWork shows the message.
                     try
@@ -1004,8 +1004,8 @@ namespace NAudio.Telvotec.Dsp
                         {
                             break;
                         }
-                        sample = (float)sampleBuffer[i];
-                        sample = (float)lowPassFilterRight.Transform(sample);
+                        sample = sampleBuffer[i];
+                        sample = lowPassFilterRight.Transform(sample);
                         waveFileWriter.WriteSample(sample);
                         i++;
                     }
@@ -1090,7 +1090,7 @@ namespace NAudio.Telvotec.Dsp
                 i = 0;
                 while (i < readCount)
                 {
-                    float sample = (float)sampleBuffer[i];
+                    float sample = sampleBuffer[i];
                     sample = Math.Abs(sample);
                     if (leftMaxValue < sample)
                     {
@@ -1102,7 +1102,7 @@ namespace NAudio.Telvotec.Dsp
                         break;
                     }
 
-                    sample = (float)sampleBuffer[i];
+                    sample = sampleBuffer[i];
                     sample = Math.Abs(sample);
                     if (rightMaxValue < sample)
                     {
@@ -1135,7 +1135,7 @@ namespace NAudio.Telvotec.Dsp
                 i = 0;
                 while (i < readCount)
                 {
-                    float sample = (float)sampleBuffer[i];
+                    float sample = sampleBuffer[i];
                     sample *= leftMultiplier;
                     // Scaled samples are clamped to [-1, +1] so that a factor above 1.0 clips
                     // rather than wrapping when converted to PCM.
@@ -1159,7 +1159,7 @@ namespace NAudio.Telvotec.Dsp
                         {
                             break;
                         }
-                        sample = (float)sampleBuffer[i];
+                        sample = sampleBuffer[i];
                         sample *= rightMultiplier;
                         if (sample > MAX_SAMPLE_VALUE)
                         {
@@ -1288,7 +1288,7 @@ namespace NAudio.Telvotec.Dsp
                 rmsPowerRight = 0.00;
                 while (i < readCount)
                 {
-                    float sample = (float)sampleBuffer[i];
+                    float sample = sampleBuffer[i];
                     sample = Math.Abs(sample);
                     rmsLeft += (sample * sample);
                     if (rmsLeft > double.MaxValue)
@@ -1302,7 +1302,7 @@ namespace NAudio.Telvotec.Dsp
                         break;
                     }
 
-                    sample = (float)sampleBuffer[i];
+                    sample = sampleBuffer[i];
                     sample = Math.Abs(sample);
                     rmsRight += (sample * sample);
                     if (rmsRight > double.MaxValue)
@@ -1410,7 +1410,7 @@ namespace NAudio.Telvotec.Dsp
                 i = 0;
                 while (i < readCount)
                 {
-                    float sample = (float)sampleBuffer[i];
+                    float sample = sampleBuffer[i];
                     waveFileWriter.WriteSample(sample);
 
                     rmsLeft += (sample * sample);
@@ -1428,7 +1428,7 @@ namespace NAudio.Telvotec.Dsp
                         {
                             break;
                         }
-                        sample = (float)sampleBuffer[i];
+                        sample = sampleBuffer[i];
                         waveFileWriter.WriteSample(sample);
                         rmsRight += (sample * sample);
                         if (rmsRight > double.MaxValue)
@@ -1573,8 +1573,8 @@ namespace NAudio.Telvotec.Dsp
             {
                 // The gain ramps linearly from 0 toward 1 over fadeInSampleCount samples; both
                 // stereo samples of a frame use the same multiplier.
-                float multiplier = (float)((float)j / fadeInSampleCount);
-                float sample = (float)(sampleBuffer[i] * multiplier);
+                float multiplier = (float)j / fadeInSampleCount;
+                float sample = sampleBuffer[i] * multiplier;
                 waveFileWriter.WriteSample(sample);
                 i += audioFileReader.WaveFormat.Channels;
                 j += audioFileReader.WaveFormat.Channels;
@@ -1586,7 +1586,7 @@ namespace NAudio.Telvotec.Dsp
                     {
                         break;
                     }
-                    sample = (float)(sampleBuffer[i] * multiplier);
+                    sample = sampleBuffer[i] * multiplier;
                     waveFileWriter.WriteSample(sample);
                     i++;
                 }
@@ -1629,8 +1629,8 @@ namespace NAudio.Telvotec.Dsp
             {
                 // The gain ramps down linearly from 1 toward 0; samples after the fade are written
                 // unchanged by the next loop.
-                float multiplier = (float)(1.00f - ((float)j / fadeOutSampleCount));
-                float sample = (float)(sampleBuffer[i] * multiplier);
+                float multiplier = 1.00f - ((float)j / fadeOutSampleCount);
+                float sample = sampleBuffer[i] * multiplier;
                 waveFileWriter.WriteSample(sample);
                 i += audioFileReader.WaveFormat.Channels;
                 j += audioFileReader.WaveFormat.Channels;
@@ -1642,7 +1642,7 @@ namespace NAudio.Telvotec.Dsp
                     {
                         break;
                     }
-                    sample = (float)(sampleBuffer[i] * multiplier);
+                    sample = sampleBuffer[i] * multiplier;
                     waveFileWriter.WriteSample(sample);
                     i++;
                 }

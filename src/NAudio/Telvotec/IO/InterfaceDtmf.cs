@@ -443,7 +443,7 @@ namespace NAudio.Telvotec.IO
 
             base.WriteXml(writer);
 
-            WriteString(writer, XML_RemoteIpAddress, (string)RemoteIpAddress);
+            WriteString(writer, XML_RemoteIpAddress, RemoteIpAddress);
             WriteString(writer, XML_RemotePort,      RemotePort.ToString());
             WriteString(writer, XML_NetworkProtocol, NetworkProtocol.ToString());
             WriteString(writer, XML_SocketTimeOut,   SocketTimeOut.ToString());
@@ -514,7 +514,7 @@ namespace NAudio.Telvotec.IO
                                   className + method);
 
             // Assert all of our required properties before opening connection.
-            if (string.IsNullOrEmpty((string)RemoteIpAddress))
+            if (string.IsNullOrEmpty(RemoteIpAddress))
             {
                 throw new ArgumentNullException("Invalid RemoteIpAddress.");
             }
