@@ -186,11 +186,7 @@ namespace NAudio.Telvotec.Dsp
             // off sample counts.
             SampleRate = SampleRatesSupportedType.eightK;
             
-            dtmfStreamThread = new BackgroundWorker();
-            dtmfStreamThread.DoWork += dtmfStreamThread_DoWork;
-            dtmfStreamThread.WorkerReportsProgress = false;
-            // Cancellation is needed because stopThread ends the loop through CancelAsync.
-            dtmfStreamThread.WorkerSupportsCancellation = true;
+            createDtmfStreamThread();
         }
         #endregion
 
@@ -599,6 +595,21 @@ namespace NAudio.Telvotec.Dsp
          }
 
         /// <summary>
+        /// create the background worker thread that fills the output buffer
+        /// </summary>
+        private void createDtmfStreamThread()
+        {
+            string methodName = "::" + "createDtmfStreamThread";
+            Debugging.TRACE_EVENT(TraceEventType.Verbose, (int)Trace.PROC_BEGIN, (className + methodName));
+
+            dtmfStreamThread = new BackgroundWorker();
+            dtmfStreamThread.DoWork += dtmfStreamThread_DoWork;
+            dtmfStreamThread.WorkerReportsProgress = false;
+            // Cancellation is needed because stopThread ends the loop through CancelAsync.
+            dtmfStreamThread.WorkerSupportsCancellation = true;
+        }
+
+        /// <summary>
         /// start the background worker thread
         /// </summary>
         private void startThread()
@@ -613,9 +624,7 @@ namespace NAudio.Telvotec.Dsp
             // cancelled by Stop and is still finishing, so a new worker takes over.
             if (dtmfStreamThread.IsBusy)
             {
-                dtmfStreamThread = new BackgroundWorker();
-                dtmfStreamThread.DoWork += dtmfStreamThread_DoWork;
-                dtmfStreamThread.WorkerSupportsCancellation = true;
+                createDtmfStreamThread();
             }
 
             dtmfStreamThread.RunWorkerAsync();
