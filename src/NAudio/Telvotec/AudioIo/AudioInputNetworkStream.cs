@@ -27,6 +27,11 @@ namespace NAudio.Telvotec.AudioIo
         /// </summary>
         private bool bufferGettingFull = false;
 
+        /// <summary>
+        /// Held by Open and by the listener's frame-info handling, so their Resets never overlap.
+        /// </summary>
+        private readonly object resetLock = new object();
+
         private NetworkAudioStreamListener networkAudioStreamListener;
         private EventHandler<WaveInEventArgs> eventHandlerDataAvailable;
         private PropertyChangedEventHandler eventHandlerPropertyChanged;
@@ -61,7 +66,7 @@ namespace NAudio.Telvotec.AudioIo
         /// <summary>
         /// Both the listener and Url are required. If either is missing, the source is closed
         /// instead of opened. Streaming starts before base.Open so frames can begin arriving while
-        /// the rest of the state is prepared.
+        /// the rest of the state is prepared; their frame info is applied once Open has reset.
         /// </summary>
         public override void Open()
         {
@@ -99,10 +104,13 @@ namespace NAudio.Telvotec.AudioIo
 
                 this.SampleAggregator.NotificationCount = 3000;
 
-                base.Open();
-                // Reset runs after base.Open so the input buffer is sized from the FrameSize that
-                // is current at open time.
-                this.Reset();
+                lock (this.resetLock)
+                {
+                    base.Open();
+                    // Reset runs after base.Open so the input buffer is sized from the FrameSize that
+                    // is current at open time.
+                    this.Reset();
+                }
             }
             catch (Exception excp)
             {
@@ -477,17 +485,20 @@ namespace NAudio.Telvotec.AudioIo
                     Debugging.TRACE_EVENT(TraceEventType.Warning, 4,
                         className + procedureName + ": Mp3FileInfo");
 
-                    // When the payload is already MPEG, assigning it again might not rerun the
-                    // dependent setup, so the handler is called directly. Either way the MPEG
-                    // values are recalculated from the new frame info.
-                    this.UnCompandedRtpPayload = RtpPayloadType.MPEG;
-                    if (this.RtpPayload == RtpPayloadType.MPEG)
-                        this.HandleRtpPayloadChanged();
-                    else
-                        this.RtpPayload = RtpPayloadType.MPEG;
+                    lock (this.resetLock)
+                    {
+                        // When the payload is already MPEG, assigning it again might not rerun the
+                        // dependent setup, so the handler is called directly. Either way the MPEG
+                        // values are recalculated from the new frame info.
+                        this.UnCompandedRtpPayload = RtpPayloadType.MPEG;
+                        if (this.RtpPayload == RtpPayloadType.MPEG)
+                            this.HandleRtpPayloadChanged();
+                        else
+                            this.RtpPayload = RtpPayloadType.MPEG;
 
-                    // Reset resizes the input buffer to the frame size just derived.
-                    this.Reset();
+                        // Reset resizes the input buffer to the frame size just derived.
+                        this.Reset();
+                    }
                     break;
                 case "BufferedData":
                     break;
@@ -562,13 +573,16 @@ namespace NAudio.Telvotec.AudioIo
 
             // Only the first data after the input was marked not ready applies the frame info.
             // Later data is ignored here, since DataReady stays true until something resets it.
-            if (this.DataReady)
-                return;
+            lock (this.resetLock)
+            {
+                if (this.DataReady)
+                    return;
 
-            // The first data has arrived, so apply the MP3 file info.
-            this.networkAudioStreamListener_PropertyChanged(null, new PropertyChangedEventArgs("Mp3FileInfo"));
+                // The first data has arrived, so apply the MP3 file info.
+                this.networkAudioStreamListener_PropertyChanged(null, new PropertyChangedEventArgs("Mp3FileInfo"));
 
-            this.DataReady = true;
+                this.DataReady = true;
+            }
         } /* End of networkAudioStreamListener_DataAvailable */
     } /* End of Class AudioInputNetworkStream */
 } /* End of namespace */
